@@ -1,0 +1,11 @@
+namespace Plugin.Toast.Abstractions
+{
+    /// <summary>
+    /// How long a toast stays visible.
+    /// </summary>
+    public enum ToastLength
+    {
+        Short,
+        Long
+    }
+}
