@@ -14,7 +14,7 @@ namespace FormatConvert_Mobile
 {
     public static class Utils
     {
-        public static ProgressPage ShowLoading(string loadingText,bool bProgress)
+        public static ProgressPage ShowLoading(string loadingText,bool bProgress = false)
         {
             if (PopupNavigation.Instance.PopupStack.Count > 0)
                 PopupNavigation.Instance.PopAsync(true);

@@ -17,8 +17,6 @@ namespace FormatConvert_Mobile.Views
     public partial class HomePage : ContentPage
     {
         private bool bSaveFree = false;
-        public static Dictionary<string, IEnumerable<string>> types;
-        public static IEnumerable<string> allTypes;
 
         public HomePage()
         {
