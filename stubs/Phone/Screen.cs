@@ -72,7 +72,7 @@ namespace FormatConvert.Phone
 
         void Page(Page page)
         {
-            string title = page.Title;
+            string title = string.IsNullOrEmpty(page.Title) && page == Phone.Shell?.CurrentPage ? Phone.Shell.CurrentItem.CurrentItem.Title : page.Title;
             if (Shell.GetTitleView(page) is View titleView)
                 title = string.Join(" ", Texts(titleView));
             lines.Add("== " + title + " ==");

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using FormatConvert_Mobile;
-using Xunit;
 
 namespace FormatConvert_Mobile.Tests
 {
