@@ -23,6 +23,12 @@ namespace FormatConvert_Mobile
         private static string rootPath;
         private static string curPath;
 
+        /// <summary>
+        /// The address GetLocalIp connects a socket to, to learn which of the phone's addresses
+        /// faces the network; a host may point it elsewhere.
+        /// </summary>
+        public static string LocalIpProbe = "8.8.8.8";
+
         public static Action<FileItem,string> FileItemAddedDelegate;
         public static Action<string, string> FileItemRemovedDelegate;
         public static Action<string, string> FileItemMovedDelegate;
@@ -91,7 +97,7 @@ namespace FormatConvert_Mobile
             {
                 using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP))
                 {
-                    socket.Connect("8.8.8.8", 65530);
+                    socket.Connect(LocalIpProbe, 65530);
                     IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
                     localIP = endPoint.Address.ToString();
                 }

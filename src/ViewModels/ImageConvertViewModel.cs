@@ -119,10 +119,9 @@ namespace FormatConvert_Mobile.ViewModels
                 var extService = DependencyService.Get<IExtService>();
                 if(mf.Path == "[*]")
                 {
-                    // The sheet offers three choices, so the web image and web page branches below
-                    // are reached only if those labels are added to it.
+                    // Each label of the sheet has its branch below.
                     string ret = await Shell.Current.CurrentPage.DisplayActionSheet(null, "取消", null,
-                        "相册", "文件库", "本机文件");
+                        "相册", "文件库", "本机文件", "网络图片", "网页提取");
                     if (ret == "相册")
                     {
                         AddFromAlbum();

@@ -172,7 +172,7 @@ namespace FormatConvert_Mobile.Views {
             "amf",
             "rvm",
             "drc",
-            "glTF",
+            "gltf",
             "obj",
             "ply",
             "u3d",

@@ -459,6 +459,7 @@ namespace FormatConvert_Mobile.Views
                 };
                 var files = new List<MediaFile>();
                 files.Add(file);
+                await Navigation.PushAsync(new ImageConvertPage(files));
             }
             catch (Exception e)
             {

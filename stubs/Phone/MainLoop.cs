@@ -11,6 +11,7 @@ namespace FormatConvert.Phone
         readonly Thread thread;
         long lastActivity = Environment.TickCount64;
         int running;
+        int timersDueSoon;
 
         public MainLoop()
         {
@@ -25,7 +26,11 @@ namespace FormatConvert.Phone
 
         /// <summary>True when nothing has run for the given time and nothing waits to run.</summary>
         public bool IsIdleFor(TimeSpan time) =>
-            queue.Count == 0 && Volatile.Read(ref running) == 0 && Environment.TickCount64 - Interlocked.Read(ref lastActivity) >= time.TotalMilliseconds;
+            queue.Count == 0 && Volatile.Read(ref running) == 0 && Volatile.Read(ref timersDueSoon) == 0
+            && Environment.TickCount64 - Interlocked.Read(ref lastActivity) >= time.TotalMilliseconds;
+
+        /// <summary>A timer that fires within a second or two counts as work to come, until its first run.</summary>
+        public void TimerDueSoon(bool added) => Interlocked.Add(ref timersDueSoon, added ? 1 : -1);
 
         public override void Post(SendOrPostCallback d, object state) => queue.Add((d, state));
 

@@ -109,6 +109,8 @@ namespace FormatConvert.Phone
             string server = settings.Server.TrimEnd('/') + "/";
             User.MainUrl = server + "Formatconvert/";
             User.ToolUrl = server + "tool/";
+            // The computer that talks to the phone's web server is this machine.
+            FileServer.LocalIpProbe = "127.0.0.1";
 
             Device.PlatformServices = new PlatformServices(phone.Loop, settings.Platform);
             Device.Info = new PhoneDeviceInfo();

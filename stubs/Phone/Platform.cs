@@ -65,8 +65,16 @@ namespace FormatConvert.Phone
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {
             Timer timer = null;
+            bool soon = interval <= TimeSpan.FromSeconds(2);
+            if (soon)
+                loop.TimerDueSoon(true);
             timer = new Timer(_ => loop.Post(__ =>
             {
+                if (soon)
+                {
+                    soon = false;
+                    loop.TimerDueSoon(false);
+                }
                 if (!callback())
                     timer.Dispose();
                 else

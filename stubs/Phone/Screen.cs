@@ -34,7 +34,7 @@ namespace FormatConvert.Phone
             if (page != null)
                 screen.Page(page);
             var shell = Phone.Shell;
-            if (shell != null && page == shell.CurrentPage && Shell.GetTabBarIsVisible(page))
+            if (IsShellPage(page) && Shell.GetTabBarIsVisible(page))
             {
                 var tabs = shell.CurrentItem.Items.Select(section => section.Title + (section == shell.CurrentItem.CurrentItem ? " *" : "")).ToList();
                 for (int i = 0; i < tabs.Count; i++)
@@ -52,6 +52,8 @@ namespace FormatConvert.Phone
         }
 
         public static Screen Current() => Of(Phone.CurrentPage);
+
+        static bool IsShellPage(Page page) => Phone.Shell is Shell shell && page == shell.CurrentPage && shell.Navigation.ModalStack.Count == 0;
 
         /// <summary>The tappable or input whose label is the text, or holds it.</summary>
         public Item Find(string text) =>
@@ -72,7 +74,7 @@ namespace FormatConvert.Phone
 
         void Page(Page page)
         {
-            string title = string.IsNullOrEmpty(page.Title) && page == Phone.Shell?.CurrentPage ? Phone.Shell.CurrentItem.CurrentItem.Title : page.Title;
+            string title = string.IsNullOrEmpty(page.Title) && IsShellPage(page) ? Phone.Shell.CurrentItem.CurrentItem.Title : page.Title;
             if (Shell.GetTitleView(page) is View titleView)
                 title = string.Join(" ", Texts(titleView));
             lines.Add("== " + title + " ==");
