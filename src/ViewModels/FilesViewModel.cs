@@ -198,9 +198,9 @@ namespace FormatConvert_Mobile.ViewModels
             OrgPath = path;
             // The title is the path relative to the save root, so the root itself gets the library
             // name.
-            Title = path.Replace(PathManager.SavePath(), "");
-            if (Title == "")
-                Title = "我的文件库";
+            PageTitle = path.Replace(PathManager.SavePath(), "");
+            if (PageTitle == "")
+                PageTitle = "我的文件库";
         }
 
         /// <summary>

@@ -120,7 +120,7 @@ namespace FormatConvert_Mobile.ViewModels
             CurItems = new ObservableCollection<FileItem>(items);
             orgItems = CurItems;
             OrgPath = path;
-            this.Title = "共享的文件";
+            PageTitle = "共享的文件";
         }
         public void OnLayoutType(int layoutIndex)
         {

@@ -55,6 +55,8 @@ namespace FormatConvert.Phone
 
         static bool IsShellPage(Page page) => Phone.Shell is Shell shell && page == shell.CurrentPage && shell.Navigation.ModalStack.Count == 0;
 
+        static bool IsSectionRoot(Page page) => IsShellPage(page) && Phone.Shell.CurrentItem.CurrentItem.Navigation.NavigationStack.Count <= 1;
+
         /// <summary>The tappable or input whose label is the text, or holds it.</summary>
         public Item Find(string text) =>
             items.FirstOrDefault(i => i.Label == text) ?? items.FirstOrDefault(i => i.Label.Contains(text));
@@ -74,7 +76,7 @@ namespace FormatConvert.Phone
 
         void Page(Page page)
         {
-            string title = string.IsNullOrEmpty(page.Title) && IsShellPage(page) ? Phone.Shell.CurrentItem.CurrentItem.Title : page.Title;
+            string title = string.IsNullOrEmpty(page.Title) && IsSectionRoot(page) ? Phone.Shell.CurrentItem.CurrentItem.Title : page.Title;
             if (Shell.GetTitleView(page) is View titleView)
                 title = string.Join(" ", Texts(titleView));
             lines.Add("== " + title + " ==");
@@ -85,7 +87,7 @@ namespace FormatConvert.Phone
         }
 
         static string Name(ImageSource source) =>
-            source is FileImageSource file ? file.File : source is UriImageSource uri ? uri.Uri?.ToString() : "";
+            source is FileImageSource file ? Path.GetFileName(file.File) : source is UriImageSource uri ? uri.Uri?.ToString() : "";
 
         /// <summary>The texts inside a view, for the label of what holds them.</summary>
         static IEnumerable<string> Texts(Element element)

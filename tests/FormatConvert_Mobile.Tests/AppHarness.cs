@@ -32,10 +32,18 @@ namespace FormatConvert_Mobile.Tests
 
         public Task<Screen> Screen() => Phone.Run(() => FormatConvert.Phone.Screen.Current());
 
-        /// <summary>Taps the item whose label is or holds the text, then lets the phone settle.</summary>
-        public async Task Tap(string text)
+        /// <summary>
+        /// Taps the item whose label is or holds the text (with an offset, the item that many
+        /// places after it, such as a row's own button), then lets the phone settle.
+        /// </summary>
+        public async Task Tap(string text, int offset = 0)
         {
-            await Phone.Run(() => (FormatConvert.Phone.Screen.Current().Find(text) ?? throw new InvalidOperationException("no " + text + " on\n" + FormatConvert.Phone.Screen.Current().Text)).Tap());
+            await Phone.Run(() =>
+            {
+                var screen = FormatConvert.Phone.Screen.Current();
+                var item = screen.Find(text) ?? throw new InvalidOperationException("no " + text + " on\n" + screen.Text);
+                screen.Items[item.Number - 1 + offset].Tap();
+            });
             await Phone.Settle();
         }
 
@@ -47,6 +55,24 @@ namespace FormatConvert_Mobile.Tests
             await request.Answer(text);
             await Phone.Settle();
         }
+
+        /// <summary>The test's own call: the server makes this device's user VIP, and the app reloads its VIP info.</summary>
+        public async Task MakeVip()
+        {
+            Server.MakeVip(await Phone.Ext.GetDeviceUuid());
+            await Phone.Run(() => User.Shared().VipInfoAsync());
+        }
+
+        /// <summary>A file of the test's own, outside the app's folders.</summary>
+        public string MakeFile(string name, string content)
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(DataDir, "outside")).FullName;
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path, content);
+            return path;
+        }
+
+        public Task Toast(string text, double seconds = 15) => Phone.WaitFor(() => Phone.Toasts.Contains(text), seconds);
 
         public async ValueTask DisposeAsync()
         {

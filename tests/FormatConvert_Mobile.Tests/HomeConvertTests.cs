@@ -1,0 +1,111 @@
+using System.IO.Compression;
+using FormatConvert_Mobile;
+
+namespace FormatConvert_Mobile.Tests
+{
+    public class HomeConvertTests
+    {
+        [Fact]
+        public async Task J02_AFilePickedOnTheDeviceIsConvertedIntoTheLibrary()
+        {
+            await using var app = await AppHarness.StartAsync();
+            await app.SignedIn();
+            await app.MakeVip();
+            string source = app.MakeFile("report.docx", "words");
+
+            await app.Tap("Word转PDF");
+            await app.Answer("选择文件", "从本机文件选择");
+            await app.Answer("file picker", source);
+
+            await app.Toast("success: 转换成功!");
+            Assert.Equal("words", File.ReadAllText(PathManager.SavePathFile("report.pdf")));
+        }
+
+        [Fact]
+        public async Task J02_WithoutVipATryEndsInTheVipPromptAndTheStore()
+        {
+            await using var app = await AppHarness.StartAsync();
+            await app.SignedIn();
+            string source = app.MakeFile("report.docx", "words");
+
+            await app.Tap("Word转PDF");
+            await app.Answer("选择文件", "从本机文件选择");
+            await app.Answer("file picker", source);
+            await app.Answer("需要VIP才可以转换", "升级");
+
+            Assert.Contains("专业版", (await app.Screen()).Text);
+            Assert.False(File.Exists(PathManager.SavePathFile("report.pdf")));
+        }
+
+        [Fact]
+        public async Task J02_AMultiPageImageResultIsUnpackedIntoAFolder()
+        {
+            await using var app = await AppHarness.StartAsync();
+            await app.SignedIn();
+            await app.MakeVip();
+            string source = app.MakeFile("scan.pdf", "%PDF-1.4");
+
+            await app.Tap("PDF转图片");
+            await app.Answer("选择文件", "从本机文件选择");
+            await app.Answer("file picker", source);
+
+            await app.Toast("success: 转换成功!");
+            string folder = PathManager.SavePathFile("scan");
+            Assert.False(File.Exists(folder + ".png"));
+            Assert.Equal("%PDF-1.4", File.ReadAllText(Assert.Single(Directory.GetFiles(folder))));
+        }
+
+        [Fact]
+        public async Task J02_APdfTileRefusesAnotherFileTypeAndACancelledPickSaysSo()
+        {
+            await using var app = await AppHarness.StartAsync();
+            await app.SignedIn();
+            await app.MakeVip();
+
+            await app.Tap("PDF转Word");
+            await app.Answer("选择文件", "从本机文件选择");
+            await app.Answer("file picker", app.MakeFile("report.docx", "words"));
+            await app.Answer("请选择Pdf文件", "确定");
+
+            await app.Tap("PDF转Word");
+            await app.Answer("选择文件", "从本机文件选择");
+            await app.Answer("file picker", "Cancel");
+            await app.Toast("error: 请选择正确的文件格式！");
+            Assert.Empty(Directory.GetFileSystemEntries(PathManager.SavePath()));
+        }
+
+        [Fact]
+        public async Task J02_AGltfFileIsConvertedToTheChosen3DFormat()
+        {
+            await using var app = await AppHarness.StartAsync();
+            await app.SignedIn();
+            await app.MakeVip();
+
+            await app.Tap("3D格式转换");
+            await app.Answer("选择文件", "从本机文件选择");
+            await app.Answer("file picker", app.MakeFile("model.gltf", "{}"));
+            await app.Answer("选择转换格式", "stl");
+
+            await app.Toast("success: 转换成功!");
+            Assert.True(File.Exists(PathManager.SavePathFile("model.stl")));
+        }
+
+        [Fact]
+        public async Task J03_AFileChosenFromTheLibraryIsConverted()
+        {
+            await using var app = await AppHarness.StartAsync();
+            await app.SignedIn();
+            await app.MakeVip();
+            Directory.CreateDirectory(PathManager.SavePathFile("docs"));
+            File.WriteAllText(PathManager.SavePathFile("scan.pdf"), "%PDF-1.4");
+
+            await app.Tap("PDF转Word");
+            await app.Answer("选择文件", "文件库选择");
+            await app.Tap("scan.pdf", 1);
+            await app.Tap("button 使用");
+
+            await app.Toast("success: 转换成功!");
+            Assert.Equal("%PDF-1.4", File.ReadAllText(PathManager.SavePathFile("scan.docx")));
+        }
+    }
+}
