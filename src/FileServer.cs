@@ -42,7 +42,6 @@ namespace FormatConvert_Mobile
                 server = null;
                 return true;
             }
-            FileItemAddedDelegate = null;
             return false;
         }
 

@@ -78,8 +78,8 @@ namespace FormatConvert_Mobile.ViewModels
                     CurItems.Add(fi);
                 }
             };
-            // Unlike add and remove, this handler does not check the folder, so it assumes oldPath
-            // is listed; if no item matches, tmpItem stays null.
+            // Unlike add and remove, this handler does not check the folder; an oldPath that is not
+            // listed changes nothing.
             FileServer.FileItemMovedDelegate += (oldPath, newPath) =>
             {
                 FileItem tmpItem = null;
@@ -93,6 +93,8 @@ namespace FormatConvert_Mobile.ViewModels
                         break;
                     }
                 }
+                if (tmpItem == null)
+                    return;
                 // Removing and reinserting at the same index makes the list raise change events so
                 // the renamed row redraws.
                 int ind = CurItems.IndexOf(tmpItem);

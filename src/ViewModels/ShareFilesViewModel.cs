@@ -61,8 +61,11 @@ namespace FormatConvert_Mobile.ViewModels
                         break;
                     }
                 }
+                // When no item matched, nothing shown changes.
+                if(orgFile == null)
+                    return;
                 // The item is removed and re-inserted at the same index so bound lists redraw its
-                // new name and path. When no item matched, orgFile is null and IndexOf returns -1.
+                // new name and path.
                 var index = CurItems.IndexOf(orgFile);
                 CurItems.Remove(orgFile);
                 CurItems.Insert(index, orgFile);

@@ -49,19 +49,24 @@ namespace HttpMultipartParser
                 if (headersEnd < 0 || headersEnd > next)
                     throw new InvalidDataException("A multipart section has no headers");
                 string headers = Encoding.UTF8.GetString(data, pos, headersEnd - pos);
-                var fileName = Regex.Match(headers, "filename=\"([^\"]*)\"", RegexOptions.IgnoreCase);
-                if (fileName.Success)
+                string fileName = Parameter(headers, "filename");
+                if (fileName != null)
                 {
-                    var name = Regex.Match(headers, "\\bname=\"([^\"]*)\"", RegexOptions.IgnoreCase);
                     int start = headersEnd + headerEnd.Length;
-                    parser.Files.Add(new FilePart(name.Groups[1].Value, fileName.Groups[1].Value,
-                        new MemoryStream(data, start, next - start, false)));
+                    parser.Files.Add(new FilePart(Parameter(headers, "name"), fileName, new MemoryStream(data, start, next - start, false)));
                 }
                 pos = next + delimiter.Length;
                 if (pos + 2 <= data.Length && data[pos] == '-' && data[pos + 1] == '-')
                     return parser;
                 pos += 2;
             }
+        }
+
+        /// <summary>A parameter of the Content-Disposition header, quoted or not.</summary>
+        static string Parameter(string headers, string name)
+        {
+            var match = Regex.Match(headers, "[;\\s]" + name + "=(?:\"([^\"]*)\"|([^;\\r\\n]*))", RegexOptions.IgnoreCase);
+            return match.Success ? (match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value.Trim()) : null;
         }
 
         static int IndexOf(byte[] data, byte[] pattern, int from)

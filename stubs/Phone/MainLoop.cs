@@ -24,6 +24,9 @@ namespace FormatConvert.Phone
 
         public bool IsMainThread => Thread.CurrentThread == thread;
 
+        /// <summary>The exceptions that escaped a callback on the main thread.</summary>
+        public ConcurrentQueue<Exception> Unhandled { get; } = new ConcurrentQueue<Exception>();
+
         /// <summary>True when nothing has run for the given time and nothing waits to run.</summary>
         public bool IsIdleFor(TimeSpan time) =>
             queue.Count == 0 && Volatile.Read(ref running) == 0 && Volatile.Read(ref timersDueSoon) == 0
@@ -80,6 +83,7 @@ namespace FormatConvert.Phone
                 }
                 catch (Exception e)
                 {
+                    Unhandled.Enqueue(e);
                     Console.WriteLine("[unhandled on the main thread] " + e);
                 }
                 finally

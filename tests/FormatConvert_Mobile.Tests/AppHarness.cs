@@ -23,6 +23,10 @@ namespace FormatConvert_Mobile.Tests
             User.instance = null;
             UserDefault.instance = null;
             HomeViewModel.canShowStorePage = true;
+            FileServer.StopServer();
+            FileServer.FileItemAddedDelegate = null;
+            FileServer.FileItemRemovedDelegate = null;
+            FileServer.FileItemMovedDelegate = null;
             harness.Phone = await Phone.StartAsync(new PhoneSettings { Server = harness.Server.BaseUrl, DataDir = harness.DataDir, Platform = platform, Clipboard = clipboard });
             return harness;
         }
@@ -76,6 +80,9 @@ namespace FormatConvert_Mobile.Tests
 
         public async ValueTask DisposeAsync()
         {
+            await Phone.Run(() => FileServer.StopServer());
+            // the app must not have thrown on its main thread: on a phone, that ends the app
+            Assert.Empty(Phone.Loop.Unhandled);
             await Server.DisposeAsync();
         }
     }
