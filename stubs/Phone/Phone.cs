@@ -149,7 +149,7 @@ namespace FormatConvert.Phone
             });
             MessagingCenter.Subscribe<Page, PromptArguments>(this, Page.PromptSignalName, (page, a) =>
                 Add(new Request("prompt", a.Title, (a.Message + (string.IsNullOrEmpty(a.InitialValue) ? "" : $" [{a.InitialValue}]")).Trim(), new[] { a.Accept, a.Cancel },
-                    text => a.SetResult(text == a.Cancel ? null : text == "" ? a.InitialValue ?? "" : text))));
+                    text => a.SetResult(text == a.Cancel ? null : text == "" ? a.InitialValue ?? "" : text == "\"\"" ? "" : text))));
         }
 
         /// <summary>Puts a question to the user; completes with the answer.</summary>

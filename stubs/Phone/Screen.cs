@@ -69,6 +69,8 @@ namespace FormatConvert.Phone
 
         void Add(string label, Element element, Action tap, Action<string> type = null)
         {
+            if (string.IsNullOrWhiteSpace(label))
+                label = "(" + element.GetType().Name + ")";
             var item = new Item { Number = items.Count + 1, Label = label.Trim(), Element = element, Tap = tap, Type = type };
             items.Add(item);
             Line($"[{item.Number}] {item.Label}");

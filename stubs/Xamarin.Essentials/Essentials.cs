@@ -6,7 +6,7 @@
 // - DeviceInfo: this machine, as a phone of the platform Xamarin.Forms runs as;
 // - FilePicker: the device's picker asks the user, through the platform's prompt dialog, to name
 //   the file (or files, separated by ';'); an empty answer or a name that is no file cancels;
-// - Share: the device's share sheet reports what is shared on the console;
+// - Share: the device's share sheet reports what is shared, through the platform's dialog;
 // - MainThread: hands on to Xamarin.Forms' Device.BeginInvokeOnMainThread.
 using System;
 using System.Collections.Generic;
@@ -118,11 +118,8 @@ namespace Xamarin.Essentials
 
     public static class Share
     {
-        public static Task RequestAsync(ShareFileRequest request)
-        {
-            Console.WriteLine("[share] " + request.Title + ": " + request.File?.FullPath);
-            return Task.CompletedTask;
-        }
+        public static Task RequestAsync(ShareFileRequest request) =>
+            Application.Current.MainPage.DisplayAlert("[share sheet]", request.Title + ": " + request.File?.FullPath, "OK");
     }
 
     public class FilePickerFileType
