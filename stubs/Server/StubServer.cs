@@ -65,6 +65,9 @@ namespace FormatConvert.StubServer
         /// <summary>The app config that Index/appCfg hands out; only a test's own code changes it.</summary>
         public JsonObject Config { get; } = new JsonObject { ["newVer"] = 0, ["newMsgs"] = "", ["score"] = 0, ["dis"] = 1, ["wx"] = 1 };
 
+        /// <summary>The payment checks received (receipts and order checks), each answered unpaid.</summary>
+        public List<JsonObject> PayChecks { get; } = new List<JsonObject>();
+
         /// <summary>The feedback messages received, with their screenshot addresses.</summary>
         public List<JsonObject> Suggestions { get; } = new List<JsonObject>();
 
@@ -128,7 +131,11 @@ namespace FormatConvert.StubServer
             MapJson(main + "User/delAccount", DelAccount);
             MapJson(main + "User/changeInfo", ChangeInfo);
             MapJson(main + "User/vipInfo", (ctx, args) => WithUser(ctx, user => new JsonObject { ["status"] = 1, ["vipInfo"] = VipInfo(user) }));
-            MapJson(main + "User/payCheck", (ctx, args) => new JsonObject { ["status"] = 0, ["msg"] = "订单未支付" });
+            MapJson(main + "User/payCheck", (ctx, args) =>
+            {
+                PayChecks.Add((JsonObject)args.DeepClone());
+                return Status(0, "订单未支付");
+            });
             MapJson(main + "User/wxOrderInfo", (ctx, args) => new JsonObject
             {
                 ["status"] = 1, ["prepay_id"] = "wx" + Guid.NewGuid().ToString("N"), ["nonce_str"] = Guid.NewGuid().ToString("N"),

@@ -14,11 +14,13 @@ namespace FormatConvert_Mobile.Tests
         public StubServer Server { get; private set; }
         public Phone Phone { get; private set; }
         public string DataDir { get; private set; }
+        bool ownsServer;
 
         public static async Task<AppHarness> StartAsync(string platform = "Android", string clipboard = "", string dataDir = null, StubServer server = null)
         {
             var harness = new AppHarness();
             harness.DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "fc-test-" + Guid.NewGuid().ToString("N"));
+            harness.ownsServer = server == null;
             harness.Server = server ?? await StubServer.StartAsync();
             User.instance = null;
             UserDefault.instance = null;
@@ -48,6 +50,13 @@ namespace FormatConvert_Mobile.Tests
                 var item = screen.Find(text) ?? throw new InvalidOperationException("no " + text + " on\n" + screen.Text);
                 screen.Items[item.Number - 1 + offset].Tap();
             });
+            await Phone.Settle();
+        }
+
+        /// <summary>Types the text into the entry, editor or search bar whose label holds the label.</summary>
+        public async Task Type(string label, string text)
+        {
+            await Phone.Run(() => FormatConvert.Phone.Screen.Current().Find(label).Type(text));
             await Phone.Settle();
         }
 
@@ -83,7 +92,8 @@ namespace FormatConvert_Mobile.Tests
             await Phone.Run(() => FileServer.StopServer());
             // the app must not have thrown on its main thread: on a phone, that ends the app
             Assert.Empty(Phone.Loop.Unhandled);
-            await Server.DisposeAsync();
+            if (ownsServer)
+                await Server.DisposeAsync();
         }
     }
 }

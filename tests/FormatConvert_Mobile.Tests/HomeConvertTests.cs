@@ -107,5 +107,32 @@ namespace FormatConvert_Mobile.Tests
             await app.Toast("success: 转换成功!");
             Assert.Equal("%PDF-1.4", File.ReadAllText(PathManager.SavePathFile("scan.docx")));
         }
+
+        [Fact]
+        public async Task J02_ARatingGivesOneFreeConversionAndIsAskedForOnce()
+        {
+            await using var app = await AppHarness.StartAsync();
+            await app.SignedIn();
+            app.Server.Config["score"] = 5;
+            await app.Phone.Run(() => User.Shared().AppCfgAsync());
+            string source = app.MakeFile("report.docx", "words");
+
+            await app.Tap("Word转PDF");
+            await app.Answer("选择文件", "从本机文件选择");
+            await app.Answer("file picker", source);
+            await app.Answer("五星好评，免费转换？", "好评");
+            Assert.StartsWith("rating", app.Phone.Ext.LastOpened);
+            Assert.False(File.Exists(PathManager.SavePathFile("report.pdf")));
+
+            await app.Tap("Word转PDF");
+            await app.Answer("选择文件", "从本机文件选择");
+            await app.Answer("file picker", source);
+            await app.Toast("success: 转换成功!");
+
+            await app.Tap("Word转PDF");
+            await app.Answer("选择文件", "从本机文件选择");
+            await app.Answer("file picker", source);
+            await app.Answer("需要VIP才可以转换", "取消");
+        }
     }
 }

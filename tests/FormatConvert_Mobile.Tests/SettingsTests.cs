@@ -26,5 +26,17 @@ namespace FormatConvert_Mobile.Tests
             Assert.Equal("13800000000", UserDefault.Shared().ObjectForKey("account"));
             Assert.Equal("none", UserDefault.Shared().ObjectForKey("loginType", "none"));
         }
+
+        [Fact]
+        public void UserDefault_RewritesAPlainSettingsFileEncrypted()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "fc-settings-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("PHONE_DATA", dir);
+            File.WriteAllText(PathManager.UserPathFile("usercfg"), "{\"loginType\":\"device\"}");
+
+            UserDefault.instance = null;
+            Assert.Equal("device", UserDefault.Shared().ObjectForKey("loginType"));
+            Assert.Equal("{\"loginType\":\"device\"}", CryptoHelper.Decrypt(File.ReadAllText(PathManager.UserPathFile("usercfg"))));
+        }
     }
 }
