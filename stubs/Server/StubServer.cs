@@ -43,7 +43,9 @@ namespace FormatConvert.StubServer
         readonly object gate = new object();
         readonly TextWriter output;
         readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>();
+        // device id -> the user signed in on it, its own device user, the phone account it last used
         readonly Dictionary<string, string> deviceUsers = new Dictionary<string, string>();
+        readonly Dictionary<string, string> deviceOwnUsers = new Dictionary<string, string>();
         readonly Dictionary<string, string> deviceAccounts = new Dictionary<string, string>();
         readonly Dictionary<string, (string UserId, string Skey)> sessions = new Dictionary<string, (string, string)>();
         readonly Dictionary<string, string> codes = new Dictionary<string, string>();
@@ -305,9 +307,8 @@ namespace FormatConvert.StubServer
             if (string.IsNullOrEmpty(deviceId))
                 return Status(0, "缺少设备号");
             // A device keeps its own device user, whatever account it signed in to since.
-            string key = "device:" + deviceId;
-            if (!deviceUsers.TryGetValue(key, out var userId) || !accounts.ContainsKey(userId))
-                deviceUsers[key] = userId = NewAccount().UserId;
+            if (!deviceOwnUsers.TryGetValue(deviceId, out var userId) || !accounts.ContainsKey(userId))
+                deviceOwnUsers[deviceId] = userId = NewAccount().UserId;
             return SignIn(accounts[userId], deviceId);
         }
 

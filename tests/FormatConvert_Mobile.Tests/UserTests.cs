@@ -34,8 +34,9 @@ namespace FormatConvert_Mobile.Tests
             await app.Tap("pull to refresh");
             await app.Phone.WaitFor(() => Screen.Current().Text.Contains("会员到期时间 " + DateTime.Now.AddYears(1).ToString("yyyy-MM-dd")));
 
+            User.Shared().userInfo = null;
             await app.Tap("ID:" + id);
-            await app.Phone.WaitFor(() => (string)User.Shared().userInfo["userId"] == id);
+            await app.Phone.WaitFor(() => (string)User.Shared().userInfo?["userId"] == id);
 
             await app.Tap("关于");
             await app.Answer("当前版本：1.0", "确定");
