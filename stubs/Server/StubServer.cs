@@ -79,6 +79,9 @@ namespace FormatConvert.StubServer
             var server = new StubServer(output);
             var builder = WebApplication.CreateSlimBuilder();
             builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+            // The app uploads files of up to 200 MiB.
+            builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = null);
+            builder.Services.Configure<Microsoft.AspNetCore.Http.Features.FormOptions>(options => options.MultipartBodyLengthLimit = long.MaxValue);
             builder.Logging.ClearProviders();
             server.app = builder.Build();
             server.Map();

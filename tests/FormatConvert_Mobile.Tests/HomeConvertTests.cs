@@ -101,6 +101,11 @@ namespace FormatConvert_Mobile.Tests
 
             await app.Tap("PDF转Word");
             await app.Answer("选择文件", "文件库选择");
+            await app.Tap("button 使用");
+            await app.Toast("warning: 未选择文件!");
+
+            await app.Tap("PDF转Word");
+            await app.Answer("选择文件", "文件库选择");
             await app.Tap("scan.pdf", 1);
             await app.Tap("button 使用");
 
@@ -133,6 +138,23 @@ namespace FormatConvert_Mobile.Tests
             await app.Answer("选择文件", "从本机文件选择");
             await app.Answer("file picker", source);
             await app.Answer("需要VIP才可以转换", "取消");
+        }
+
+        [Fact]
+        public async Task J02_AFileOver200MBIsRefusedAsTooLarge()
+        {
+            await using var app = await AppHarness.StartAsync();
+            await app.SignedIn();
+            await app.MakeVip();
+            string source = app.MakeFile("huge.docx", "");
+            using (var file = File.OpenWrite(source))
+                file.SetLength(201L * 1024 * 1024);
+
+            await app.Tap("Word转PDF");
+            await app.Answer("选择文件", "从本机文件选择");
+            await app.Answer("file picker", source);
+            await app.Toast("error: 文件过大!");
+            File.Delete(source);
         }
     }
 }

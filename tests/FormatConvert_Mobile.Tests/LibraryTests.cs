@@ -96,6 +96,10 @@ namespace FormatConvert_Mobile.Tests
 
             await app.Tap("b.txt", 1);
             await app.Answer("sheet", "重命名");
+            await app.Answer("输入新名称 [b]", "\"\"");
+            Assert.True(File.Exists(PathManager.SavePathFile("b.txt")));
+            await app.Tap("b.txt", 1);
+            await app.Answer("sheet", "重命名");
             await app.Answer("输入新名称 [b]", "c");
             Assert.True(File.Exists(PathManager.SavePathFile("c.txt")));
             Assert.Contains("c.txt", await Names(app));
