@@ -10,14 +10,12 @@ namespace HttpMultipartParser
 {
     public class FilePart
     {
-        public FilePart(string name, string fileName, Stream data)
+        public FilePart(string fileName, Stream data)
         {
-            Name = name;
             FileName = fileName;
             Data = data;
         }
 
-        public string Name { get; }
         public string FileName { get; }
         public Stream Data { get; }
     }
@@ -53,7 +51,7 @@ namespace HttpMultipartParser
                 if (fileName != null)
                 {
                     int start = headersEnd + headerEnd.Length;
-                    parser.Files.Add(new FilePart(Parameter(headers, "name"), fileName, new MemoryStream(data, start, next - start, false)));
+                    parser.Files.Add(new FilePart(fileName, new MemoryStream(data, start, next - start, false)));
                 }
                 pos = next + delimiter.Length;
                 if (pos + 2 <= data.Length && data[pos] == '-' && data[pos + 1] == '-')

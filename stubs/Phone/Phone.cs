@@ -96,9 +96,6 @@ namespace FormatConvert.Phone
         public ConcurrentQueue<string> Toasts { get; } = new ConcurrentQueue<string>();
         public StatusBar StatusBar { get; } = new StatusBar();
 
-        /// <summary>Called on a new request, for the console to print it.</summary>
-        public Action<Request> RequestAdded { get; set; }
-
         public Request PendingRequest => requests.TryPeek(out var request) ? request : null;
 
         public static async Task<Phone> StartAsync(PhoneSettings settings)
@@ -164,7 +161,6 @@ namespace FormatConvert.Phone
         {
             request.Phone = this;
             requests.Enqueue(request);
-            RequestAdded?.Invoke(request);
         }
 
         internal Task Answer(Request request, string text) => Loop.Invoke(() =>
