@@ -46,7 +46,7 @@ namespace FormatConvert.Phone
             foreach (var popup in PopupNavigation.Instance.PopupStack)
             {
                 screen.lines.Add("-- popup --");
-                screen.Walk(popup.Content, false);
+                screen.Walk(popup.Content, true);
             }
             return screen;
         }

@@ -16,9 +16,11 @@ namespace FormatConvert_Mobile.Tests
             await app.Tap("Word转PDF");
             await app.Answer("选择文件", "从本机文件选择");
             await app.Answer("file picker", source);
+            Assert.Contains("-- popup --\n处理中...", (await app.Screen()).Text);
 
             await app.Toast("success: 转换成功!");
             Assert.Equal("words", File.ReadAllText(PathManager.SavePathFile("report.pdf")));
+            Assert.DoesNotContain("-- popup --", (await app.Screen()).Text);
         }
 
         [Fact]
