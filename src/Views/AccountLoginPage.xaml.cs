@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Plugin.Toast;
 using Plugin.Toast.Abstractions;
 using Xamarin.Forms;
@@ -20,13 +21,18 @@ namespace FormatConvert_Mobile.Views
 
         async void OnVerifyCode(object sender, EventArgs args)
         {
-            string phone = txtPhone.Text?.Trim();
+            await SendCode(txtPhone.Text?.Trim(), false);
+        }
+
+        /// <summary>Sends an SMS code to the number and tells how that went.</summary>
+        internal static async Task SendCode(string phone, bool needCheckSelf)
+        {
             if (string.IsNullOrEmpty(phone))
             {
                 CrossToastPopUp.Current.ShowToastWarning("请输入手机号!", ToastLength.Short);
                 return;
             }
-            string msg = await User.Shared().VerifyCode(phone, false);
+            string msg = await User.Shared().VerifyCode(phone, needCheckSelf);
             if (msg == null)
                 CrossToastPopUp.Current.ShowToastSuccess("验证码已发送", ToastLength.Short);
             else

@@ -46,17 +46,7 @@ namespace FormatConvert_Mobile.Views
         {
             // While changing, the first code goes to the bound number.
             bool toSelf = HasPhone && changeStep == 0;
-            string phone = toSelf ? User.Shared().PhoneNo() : txtPhone.Text?.Trim();
-            if (string.IsNullOrEmpty(phone))
-            {
-                CrossToastPopUp.Current.ShowToastWarning("请输入手机号!", ToastLength.Short);
-                return;
-            }
-            string msg = await User.Shared().VerifyCode(phone, toSelf);
-            if (msg == null)
-                CrossToastPopUp.Current.ShowToastSuccess("验证码已发送", ToastLength.Short);
-            else
-                CrossToastPopUp.Current.ShowToastError(msg, ToastLength.Short);
+            await AccountLoginPage.SendCode(toSelf ? User.Shared().PhoneNo() : txtPhone.Text?.Trim(), toSelf);
         }
 
         async void OnBind(object sender, EventArgs args)

@@ -5,6 +5,14 @@ namespace FormatConvert_Mobile.Tests
 {
     public class HomeConvertTests
     {
+        /// <summary>A home tile, then 从本机文件选择 and the file.</summary>
+        static async Task PickOnTheDevice(AppHarness app, string tile, string file)
+        {
+            await app.Tap(tile);
+            await app.Answer("选择文件", "从本机文件选择");
+            await app.Answer("file picker", file);
+        }
+
         [Fact]
         public async Task J02_AFilePickedOnTheDeviceIsConvertedIntoTheLibrary()
         {
@@ -13,9 +21,7 @@ namespace FormatConvert_Mobile.Tests
             await app.MakeVip();
             string source = app.MakeFile("report.docx", "words");
 
-            await app.Tap("Word转PDF");
-            await app.Answer("选择文件", "从本机文件选择");
-            await app.Answer("file picker", source);
+            await PickOnTheDevice(app, "Word转PDF", source);
             Assert.Contains("-- popup --\n处理中...", (await app.Screen()).Text);
 
             await app.Toast("success: 转换成功!");
@@ -30,9 +36,7 @@ namespace FormatConvert_Mobile.Tests
             await app.SignedIn();
             string source = app.MakeFile("report.docx", "words");
 
-            await app.Tap("Word转PDF");
-            await app.Answer("选择文件", "从本机文件选择");
-            await app.Answer("file picker", source);
+            await PickOnTheDevice(app, "Word转PDF", source);
             await app.Answer("需要VIP才可以转换", "升级");
 
             Assert.Contains("专业版", (await app.Screen()).Text);
@@ -47,9 +51,7 @@ namespace FormatConvert_Mobile.Tests
             await app.MakeVip();
             string source = app.MakeFile("scan.pdf", "%PDF-1.4");
 
-            await app.Tap("PDF转图片");
-            await app.Answer("选择文件", "从本机文件选择");
-            await app.Answer("file picker", source);
+            await PickOnTheDevice(app, "PDF转图片", source);
 
             await app.Toast("success: 转换成功!");
             string folder = PathManager.SavePathFile("scan");
@@ -64,14 +66,10 @@ namespace FormatConvert_Mobile.Tests
             await app.SignedIn();
             await app.MakeVip();
 
-            await app.Tap("PDF转Word");
-            await app.Answer("选择文件", "从本机文件选择");
-            await app.Answer("file picker", app.MakeFile("report.docx", "words"));
+            await PickOnTheDevice(app, "PDF转Word", app.MakeFile("report.docx", "words"));
             await app.Answer("请选择Pdf文件", "确定");
 
-            await app.Tap("PDF转Word");
-            await app.Answer("选择文件", "从本机文件选择");
-            await app.Answer("file picker", "Cancel");
+            await PickOnTheDevice(app, "PDF转Word", "Cancel");
             await app.Toast("error: 请选择正确的文件格式！");
             Assert.Empty(Directory.GetFileSystemEntries(PathManager.SavePath()));
         }
@@ -83,9 +81,7 @@ namespace FormatConvert_Mobile.Tests
             await app.SignedIn();
             await app.MakeVip();
 
-            await app.Tap("3D格式转换");
-            await app.Answer("选择文件", "从本机文件选择");
-            await app.Answer("file picker", app.MakeFile("model.gltf", "{}"));
+            await PickOnTheDevice(app, "3D格式转换", app.MakeFile("model.gltf", "{}"));
             await app.Answer("选择转换格式", "stl");
 
             await app.Toast("success: 转换成功!");
@@ -124,21 +120,15 @@ namespace FormatConvert_Mobile.Tests
             await app.Phone.Run(() => User.Shared().AppCfgAsync());
             string source = app.MakeFile("report.docx", "words");
 
-            await app.Tap("Word转PDF");
-            await app.Answer("选择文件", "从本机文件选择");
-            await app.Answer("file picker", source);
+            await PickOnTheDevice(app, "Word转PDF", source);
             await app.Answer("五星好评，免费转换？", "好评");
             Assert.StartsWith("rating", app.Phone.Ext.LastOpened);
             Assert.False(File.Exists(PathManager.SavePathFile("report.pdf")));
 
-            await app.Tap("Word转PDF");
-            await app.Answer("选择文件", "从本机文件选择");
-            await app.Answer("file picker", source);
+            await PickOnTheDevice(app, "Word转PDF", source);
             await app.Toast("success: 转换成功!");
 
-            await app.Tap("Word转PDF");
-            await app.Answer("选择文件", "从本机文件选择");
-            await app.Answer("file picker", source);
+            await PickOnTheDevice(app, "Word转PDF", source);
             await app.Answer("需要VIP才可以转换", "取消");
         }
 
@@ -152,9 +142,7 @@ namespace FormatConvert_Mobile.Tests
             using (var file = File.OpenWrite(source))
                 file.SetLength(201L * 1024 * 1024);
 
-            await app.Tap("Word转PDF");
-            await app.Answer("选择文件", "从本机文件选择");
-            await app.Answer("file picker", source);
+            await PickOnTheDevice(app, "Word转PDF", source);
             await app.Toast("error: 文件过大!");
             File.Delete(source);
         }
