@@ -14,7 +14,7 @@ namespace FormatConvert.Phone
             public int Number { get; set; }
             public string Label { get; set; }
             public Element Element { get; set; }
-            /// <summary>What a tap does; null for an input.</summary>
+            /// <summary>What a tap does (on an input: clears it).</summary>
             public Action Tap { get; set; }
             /// <summary>What typing does; null when it takes no text.</summary>
             public Action<string> Type { get; set; }

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using FormatConvert_Mobile;
 
 namespace FormatConvert_Mobile.Tests
