@@ -642,9 +642,9 @@ namespace FormatConvert_Mobile.ViewModels
 
         async void OnBackParentFolder()
         {
-            // The parent path comes from removing "/name"; the save root itself has no parent to
-            // go to.
-            string newPath = OrgPath.Replace("/" + Path.GetFileName(OrgPath), "");
+            // The parent path is the folder that holds this one; the save root itself has no parent
+            // to go to.
+            string newPath = Path.GetDirectoryName(OrgPath);
             if (PathManager.SavePath() == OrgPath)
             {
                 return;

@@ -40,7 +40,7 @@ namespace FormatConvert_Mobile.ViewModels
         {
             opFile = path;
             // Browsing starts in the folder that holds the item being moved.
-            EnterPath(path.Replace("/" + Path.GetFileName(path), ""));
+            EnterPath(Path.GetDirectoryName(path));
         }
 
         string rootPath;
@@ -70,7 +70,7 @@ namespace FormatConvert_Mobile.ViewModels
                 return;
             if (item == "返回上级目录(../)") 
             {
-                string path = rootPath.Replace("/" + Path.GetFileName(rootPath), "");
+                string path = Path.GetDirectoryName(rootPath);
                 EnterPath(path);
                 return;
             }

@@ -16,9 +16,9 @@ namespace FormatConvert_Mobile.Tests
                 await app.MakeVip();
             File.WriteAllText(PathManager.SavePathFile("b.txt"), "b");
             File.SetLastWriteTime(PathManager.SavePathFile("b.txt"), DateTime.Now.AddHours(-3));
-            Directory.CreateDirectory(PathManager.SavePathFile("docs"));
-            File.WriteAllText(PathManager.SavePathFile("docs/inner.docx"), "in");
-            Directory.SetLastWriteTime(PathManager.SavePathFile("docs"), DateTime.Now.AddHours(-2));
+            Directory.CreateDirectory(PathManager.SavePathFile("files"));
+            File.WriteAllText(PathManager.SavePathFile("files/inner.docx"), "in");
+            Directory.SetLastWriteTime(PathManager.SavePathFile("files"), DateTime.Now.AddHours(-2));
             File.WriteAllText(PathManager.SavePathFile("a.pdf"), "%PDF");
             File.SetLastWriteTime(PathManager.SavePathFile("a.pdf"), DateTime.Now.AddHours(-1));
             await app.Tap("tab 文件库");
@@ -30,19 +30,19 @@ namespace FormatConvert_Mobile.Tests
         {
             await using var app = await StartInTheLibrary();
             Assert.StartsWith("== 我的文件库 ==", (await app.Screen()).Text);
-            Assert.Equal(new[] { "a.pdf", "docs", "b.txt" }, await Names(app));
+            Assert.Equal(new[] { "a.pdf", "files", "b.txt" }, await Names(app));
             await app.Tap("名称");
-            Assert.Equal(new[] { "a.pdf", "b.txt", "docs" }, await Names(app));
+            Assert.Equal(new[] { "a.pdf", "b.txt", "files" }, await Names(app));
             await app.Tap("类型");
-            Assert.Equal(new[] { "docs", "a.pdf", "b.txt" }, await Names(app));
+            Assert.Equal(new[] { "files", "a.pdf", "b.txt" }, await Names(app));
 
             await app.Type("search", "B.T");
             Assert.Equal(new[] { "b.txt" }, await Names(app));
             await app.Tap("search");
-            Assert.Equal(new[] { "docs", "a.pdf", "b.txt" }, await Names(app));
+            Assert.Equal(new[] { "files", "a.pdf", "b.txt" }, await Names(app));
 
-            await app.Tap("docs");
-            Assert.StartsWith("== /docs ==", (await app.Screen()).Text);
+            await app.Tap("files");
+            Assert.StartsWith("== /files ==", (await app.Screen()).Text);
             Assert.Equal(new[] { "inner.docx" }, await Names(app));
             await app.Tap("button parent.png");
             Assert.Equal(3, (await Names(app)).Length);
@@ -52,7 +52,7 @@ namespace FormatConvert_Mobile.Tests
             Assert.True(Directory.Exists(PathManager.SavePathFile("new")));
             Assert.Equal("new", (await Names(app))[0]);
             await app.Tap("button new_folder.png");
-            await app.Answer("输入新建文件夹名称", "docs");
+            await app.Answer("输入新建文件夹名称", "files");
             await app.Toast("error: 文件夹已存在!");
             Assert.Equal(4, (await Names(app)).Length);
 
@@ -76,23 +76,25 @@ namespace FormatConvert_Mobile.Tests
             await app.Answer("sheet", "分享");
             await app.Answer("[share sheet] a.pdf: " + PathManager.SavePathFile("a.pdf"), "OK");
 
-            // the next move is onto a name that is there already
-            File.WriteAllText(PathManager.SavePathFile("inner.docx"), "new");
             await app.Tap("a.pdf", 1);
             await app.Answer("sheet", "移动");
-            await app.Tap("docs");
-            Assert.StartsWith("== /docs ==", (await app.Screen()).Text);
+            await app.Tap("files");
+            Assert.StartsWith("== /files ==", (await app.Screen()).Text);
             await app.Tap("toolbar 移动");
             await app.Toast("success: 移动成功");
-            Assert.True(File.Exists(PathManager.SavePathFile("docs/a.pdf")));
+            Assert.True(File.Exists(PathManager.SavePathFile("files/a.pdf")));
             Assert.DoesNotContain("a.pdf", await Names(app));
 
+            // the next move goes up out of "files" onto a name that is there already
+            File.WriteAllText(PathManager.SavePathFile("inner.docx"), "new");
+            await app.Tap("files");
             await app.Tap("inner.docx", 1);
             await app.Answer("sheet", "移动");
-            await app.Tap("docs");
+            await app.Tap("返回上级目录(../)");
             await app.Tap("toolbar 移动");
             await app.Answer("新目录已存在同名文件，是否覆盖", "覆盖");
-            Assert.Equal("new", File.ReadAllText(PathManager.SavePathFile("docs/inner.docx")));
+            Assert.Equal("in", File.ReadAllText(PathManager.SavePathFile("inner.docx")));
+            Assert.False(File.Exists(PathManager.SavePathFile("files/inner.docx")));
 
             await app.Tap("b.txt", 1);
             await app.Answer("sheet", "重命名");
