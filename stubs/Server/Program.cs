@@ -7,4 +7,4 @@ await using var server = await StubServer.StartAsync(port, Console.Out);
 Console.WriteLine($"stand-in server on {server.BaseUrl}");
 Console.WriteLine($"MainUrl {server.MainUrl}");
 Console.WriteLine($"ToolUrl {server.ToolUrl}");
-await Task.Delay(Timeout.Infinite);
+await server.WaitForShutdownAsync();

@@ -91,6 +91,9 @@ namespace FormatConvert.StubServer
             return server;
         }
 
+        /// <summary>Returns once the host stops, as it does on Ctrl-C or SIGTERM.</summary>
+        public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
+
         public async ValueTask DisposeAsync()
         {
             await app.StopAsync();
