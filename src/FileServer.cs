@@ -74,6 +74,7 @@ namespace FormatConvert_Mobile
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                await Shell.Current.CurrentPage.DisplayAlert("提示", "电脑互传服务启动失败！", "Yes");
                 return;
             }
         }
@@ -230,6 +231,8 @@ namespace FormatConvert_Mobile
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                ctx.Response.StatusCode = 400;
+                await ctx.Response.Send();
                 return;
             }
             
@@ -360,7 +363,8 @@ namespace FormatConvert_Mobile
             NameValueCollection query = HttpUtility.ParseQueryString(fileData);
             string filePath = query["filePath"];
 
-            if (!IsInside(rootPath, filePath))
+            // The shared root itself is inside by IsInside, but it is never deleted.
+            if (!IsInside(rootPath, filePath) || IsInside(filePath, rootPath))
             {
                 ctx.Response.StatusCode = 400;
                 await ctx.Response.Send("Bad request");
@@ -436,7 +440,7 @@ namespace FormatConvert_Mobile
                     }
                     
 
-                    FileStream fs = new FileStream(path, FileMode.CreateNew);
+                    using FileStream fs = new FileStream(path, FileMode.CreateNew);
 
                     data.CopyTo(fs);
 

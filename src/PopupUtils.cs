@@ -47,7 +47,7 @@ namespace FormatConvert_Mobile
         {
             try
             {
-                FileStream file = new FileStream(fileName, FileMode.Open);
+                using FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 System.Security.Cryptography.MD5 md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
                 byte[] retVal = md5.ComputeHash(file);
                 file.Close();

@@ -71,7 +71,7 @@ namespace FormatConvert_Mobile
             if (Device.RuntimePlatform == "Android")
                 return new List<string>() { "JPG", "PNG", "BMP", "JPEG", "GIF", "ICO", "WBMP", "WEBP", "TIF", "TIFF" };
             if (Device.RuntimePlatform == "iOS")
-                return new List<string>() { "JPG", "PNG", "BMP", "JPEG", "GIF", "TIF", "TIFF", "ICO", "CUR", "xbm" };
+                return new List<string>() { "JPG", "PNG", "BMP", "JPEG", "GIF", "TIF", "TIFF", "ICO", "CUR", "XBM" };
             return new List<string>() { "JPG", "PNG", "BMP", "JPEG", "GIF" };
         }
 

@@ -102,8 +102,7 @@ namespace FormatConvert_Mobile
         //男女
         public string Sex()
         {
-            // Without a loaded profile this returns "女" rather than the "保密" default.
-            if (userInfo is null) return ("女");
+            if (userInfo is null) return ("保密");
             switch ((int)userInfo["gander"]) {
                 case 1:
                     return "男";
@@ -620,7 +619,7 @@ namespace FormatConvert_Mobile
             args.Add("cd", verifyCode);
 
             // Only step 1 sends the device id and device info. Only a successful step 1 updates
-            // the cached mobile, and only when a user-info listener is set.
+            // the cached mobile, and tells the user-info listener when one is set.
             if (step == 1) {
                 args.Add("did", await GetDeviceId());
                 args.Add("di", DeviceInfoStr());
@@ -634,9 +633,11 @@ namespace FormatConvert_Mobile
             int resultCode = (int)result["status"];
 
             if (resultCode == 1) {
-                if (step == 1 && this.UserInfoDelegate != null) {
+                if (step == 1) {
                     userInfo["mobile"] = phoneNo;
-                    this.UserInfoDelegate.Invoke();
+                    if (this.UserInfoDelegate != null) {
+                        this.UserInfoDelegate.Invoke();
+                    }
                 }
 
                 return null;
@@ -880,7 +881,7 @@ namespace FormatConvert_Mobile
             // The part is always named "123.png", whatever the source file is.
             content.Add(new ByteArrayContent(System.IO.File.ReadAllBytes(filePath)), "file", "123.png");
 
-            var result = httpClient.PostAsync(MainUrl + "User/uploadFile", content).Result.Content.ReadAsStringAsync().Result;
+            var result = await (await httpClient.PostAsync(MainUrl + "User/uploadFile", content)).Content.ReadAsStringAsync();
             System.Console.WriteLine(result);
             return result;
         }
@@ -958,7 +959,7 @@ namespace FormatConvert_Mobile
         {
             // A separate client is used, so no session or version headers are sent on this
             // request.
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
             httpClient.DefaultRequestHeaders.Add("Accept", "application/x-www-form-urlencoded");
             var dict = new Dictionary<string, string>();
             dict.Add("plat", Plat());
@@ -991,12 +992,12 @@ namespace FormatConvert_Mobile
             Uri uri = new Uri(ToolUrl + "getFile/" + tid);
             // A separate client without session headers. The local file is created only after a
             // success status, so a failed request leaves no empty file behind.
-            var httpClient = new HttpClient();
-            var response = await httpClient.GetAsync(uri);
+            using var httpClient = new HttpClient();
+            using var response = await httpClient.GetAsync(uri);
 
             if (response.IsSuccessStatusCode) {
                 using (var fs = File.Create(localFile)) {
-                    System.IO.Stream stream = await response.Content.ReadAsStreamAsync();
+                    using System.IO.Stream stream = await response.Content.ReadAsStreamAsync();
                     stream.CopyTo(fs);
 
                     return true;

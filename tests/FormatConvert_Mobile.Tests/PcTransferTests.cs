@@ -102,6 +102,8 @@ namespace FormatConvert_Mobile.Tests
             Assert.Equal(HttpStatusCode.BadRequest, (await Post("rename", ("oldName", outside), ("newName", "mine.txt"))).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await Post("delete", ("filePath", outside))).StatusCode);
             Assert.True(File.Exists(outside));
+            Assert.Equal(HttpStatusCode.BadRequest, (await Post("delete", ("filePath", PathManager.SavePath()))).StatusCode);
+            Assert.True(Directory.Exists(PathManager.SavePath()));
             Assert.Equal(HttpStatusCode.BadRequest, (await browser.PostAsync("uploadFile", new StringContent("not a form"))).StatusCode);
             var escaping = new MultipartFormDataContent();
             escaping.Add(new StringContent("x"), "file", "../escaped.txt");
