@@ -222,7 +222,7 @@ namespace FormatConvert_Mobile.Views
                 options.PickerTitle = "选择文件";
                 options.FileTypes = customFileType;
 
-                var result = await FilePicker.PickAsync();
+                var result = await FilePicker.PickAsync(options);
                 if (result != null)
                 {
                     string filePath = result.FullPath;
@@ -231,7 +231,7 @@ namespace FormatConvert_Mobile.Views
                     // path is used from here on.
                     if (Device.RuntimePlatform == Device.UWP)
                     {
-                        var stream = await result.OpenReadAsync();
+                        using var stream = await result.OpenReadAsync();
 
                         filePath = PathManager.TempPathFile(Path.GetFileName(filePath));
                         using (FileStream fsTemp = File.Create(filePath))
@@ -242,12 +242,13 @@ namespace FormatConvert_Mobile.Views
                     }
 
                     // For "3d" the input type comes from the file's own extension and the output
-                    // is chosen now from a fixed list. Dismissing the sheet returns the cancel
-                    // text as the output type.
+                    // is chosen now from a fixed list. Dismissing the sheet converts nothing.
                     if (inFileType == "3d")
                     {
                         inFileType = Path.GetExtension(filePath).Replace(".", "").ToLower();
                         outFileType = await DisplayActionSheet("选择转换格式", "取消", "", new string[] { "3ds", "fbx", "dae", "amf", "rvm", "drc", "gltf", "obj", "ply", "u3d", "stl" });
+                        if (string.IsNullOrEmpty(outFileType) || outFileType == "取消")
+                            return;
                     }
 
                     ConvertFormats(filePath, inFileType, outFileType, extArg);
@@ -294,7 +295,7 @@ namespace FormatConvert_Mobile.Views
 
                     // The output keeps the input's name with the extension swapped. For example,
                     // "report.docx" converted to pdf becomes "report.pdf" in the save path.
-                    string outFile = PathManager.SavePathFile(Path.GetFileName(filePath).Replace(Path.GetExtension(filePath), "." + outType));
+                    string outFile = PathManager.SavePathFile(Path.GetFileNameWithoutExtension(filePath) + "." + outType);
                     await User.Shared().DownloadTaskFile(tid, outFile);
 
                     // A multi-page pdf to png result arrives as a zip. It is unpacked into a
@@ -303,7 +304,7 @@ namespace FormatConvert_Mobile.Views
                     // a target file already exists. The zip is deleted afterwards.
                     if (filePath.ToLower().EndsWith(".pdf") && outType == "png" && retJson["extArg"].ToString() == "multi")
                     {
-                        string folder = outFile.Replace("."+ outType, "");
+                        string folder = Path.ChangeExtension(outFile, null);
                         if (Directory.Exists(folder))
                         {
                             Directory.Delete(folder, true);
@@ -325,6 +326,7 @@ namespace FormatConvert_Mobile.Views
                     {
                         aTimer.Stop();
                         aTimer.Close();
+                        aTimer = null;
                         Device.BeginInvokeOnMainThread(async () =>
                         {
                             await Utils.HideLoading(true);
@@ -369,6 +371,8 @@ namespace FormatConvert_Mobile.Views
                 {
                     inFileType = Path.GetExtension(sPath).Replace(".", "").ToLower();
                     outFileType = await DisplayActionSheet("选择转换格式", "取消", "", new string[] { "3ds", "fbx", "dae", "amf", "rvm", "drc", "gltf", "obj", "ply", "u3d", "stl" });
+                    if (string.IsNullOrEmpty(outFileType) || outFileType == "取消")
+                        return;
                 }
                 ConvertFormats(fileItems.First().Path, inFileType, outFileType, extArg);
             };
@@ -494,6 +498,8 @@ namespace FormatConvert_Mobile.Views
                  {
                      inFileType = Path.GetExtension(sPath).Replace(".", "").ToLower();
                      outFileType = await DisplayActionSheet("选择转换格式", "取消", "", new string[] { "3ds", "fbx", "dae", "amf", "rvm", "drc", "gltf", "obj", "ply", "u3d", "stl" });
+                     if (string.IsNullOrEmpty(outFileType) || outFileType == "取消")
+                         return;
                  }
                  ConvertFormats(sPath, inFileType, outFileType, extArg);
              };

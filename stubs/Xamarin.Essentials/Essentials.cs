@@ -5,7 +5,8 @@
 //   variable (default: formatconvert-phone in the temp folder);
 // - DeviceInfo: this machine, as a phone of the platform Xamarin.Forms runs as;
 // - FilePicker: the device's picker asks the user, through the platform's prompt dialog, to name
-//   the file (or files, separated by ';'); an empty answer or a name that is no file cancels;
+//   the file (or files, separated by ';'); an empty answer, a name that is no file or a file of
+//   another type than the options' types for this platform (extensions) cancels;
 // - Share: the device's share sheet reports what is shared, through the platform's dialog;
 // - MainThread: hands on to Xamarin.Forms' Device.BeginInvokeOnMainThread.
 using System;
@@ -124,9 +125,16 @@ namespace Xamarin.Essentials
 
     public class FilePickerFileType
     {
+        readonly IDictionary<DevicePlatform, IEnumerable<string>> fileTypes;
+
         public FilePickerFileType(IDictionary<DevicePlatform, IEnumerable<string>> fileTypes)
         {
+            this.fileTypes = fileTypes;
         }
+
+        /// <summary>The extensions, without a dot, offered on this platform; null offers every file.</summary>
+        internal string[] Extensions =>
+            fileTypes.TryGetValue(DeviceInfo.Platform, out var types) ? types.Select(t => t.TrimStart('.').ToLowerInvariant()).ToArray() : null;
     }
 
     public class PickOptions
@@ -145,8 +153,13 @@ namespace Xamarin.Essentials
 
         static async Task<List<FileResult>> Pick(PickOptions options, string question)
         {
+            string[] extensions = options?.FileTypes?.Extensions;
+            if (extensions != null)
+                question += " (" + string.Join(", ", extensions) + ")";
             string answer = await Application.Current.MainPage.DisplayPromptAsync(options?.PickerTitle ?? "选择文件", "[file picker] " + question, "OK", "Cancel");
-            return (answer ?? "").Split(';').Select(p => p.Trim()).Where(File.Exists).Select(p => new FileResult(Path.GetFullPath(p))).ToList();
+            return (answer ?? "").Split(';').Select(p => p.Trim())
+                .Where(p => File.Exists(p) && (extensions == null || extensions.Contains(Path.GetExtension(p).TrimStart('.').ToLowerInvariant())))
+                .Select(p => new FileResult(Path.GetFullPath(p))).ToList();
         }
     }
 

@@ -59,28 +59,32 @@ namespace FormatConvert_Mobile.Tests
         }
 
         [Fact]
-        public async Task J02_APdfTileRefusesAnotherFileTypeAndACancelledPickSaysSo()
+        public async Task J02_APdfTilesPickerOffersOnlyPdfFilesAndARefusedPickSaysSo()
         {
             await using var app = await AppHarness.StartAsync();
             await app.SignedIn();
             await app.MakeVip();
 
-            await PickOnTheDevice(app, "PDF转Word", app.MakeFile("report.docx", "words"));
-            await app.Answer("请选择Pdf文件", "确定");
-
-            await PickOnTheDevice(app, "PDF转Word", "Cancel");
+            await app.Tap("PDF转Word");
+            await app.Answer("选择文件", "从本机文件选择");
+            await app.Answer("name the file (pdf)", app.MakeFile("report.docx", "words"));
             await app.Toast("error: 请选择正确的文件格式！");
             Assert.Empty(Directory.GetFileSystemEntries(PathManager.SavePath()));
         }
 
         [Fact]
-        public async Task J02_AGltfFileIsConvertedToTheChosen3DFormat()
+        public async Task J02_AGltfFileIsConvertedToTheChosen3DFormatAndACancelledChoiceConvertsNothing()
         {
             await using var app = await AppHarness.StartAsync();
             await app.SignedIn();
             await app.MakeVip();
+            string model = app.MakeFile("model.gltf", "{}");
 
-            await PickOnTheDevice(app, "3D格式转换", app.MakeFile("model.gltf", "{}"));
+            await PickOnTheDevice(app, "3D格式转换", model);
+            await app.Answer("选择转换格式", "取消");
+            Assert.DoesNotContain("处理中...", (await app.Screen()).Text);
+
+            await PickOnTheDevice(app, "3D格式转换", model);
             await app.Answer("选择转换格式", "stl");
 
             await app.Toast("success: 转换成功!");
