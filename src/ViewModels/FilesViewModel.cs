@@ -307,7 +307,7 @@ namespace FormatConvert_Mobile.ViewModels
 
         /// <summary>
         /// In browse mode this shows the item action menu; in pick mode it toggles selection. Any
-        /// exception is only logged.
+        /// exception is logged and shown as a failed operation.
         /// </summary>
         async void OnMoreClicked(FileItem item)
         {
@@ -368,6 +368,10 @@ namespace FormatConvert_Mobile.ViewModels
                             {
                                 ConvertFormats(item.Path, "pdf", "png", "multi");
                             }
+                            else if (converType == "html")
+                            {
+                                ConvertFormats(item.Path, "pdf", "html", "");
+                            }
                             else if (converType == "vsdx")
                             {
                                 ConvertFormats(item.Path, "pdf", "vsdx", "");
@@ -384,6 +388,9 @@ namespace FormatConvert_Mobile.ViewModels
                         if (HomePage.types["3d"].Contains(fileExt))
                         {
                             string converType = await Shell.Current.CurrentPage.DisplayActionSheet("选择转换格式", "取消", "", new string[] { "3ds", "fbx", "dae", "amf", "rvm", "drc", "gltf", "obj", "ply", "u3d", "stl" });
+                            // A dismissed sheet gives no output format.
+                            if (string.IsNullOrEmpty(converType) || converType == "取消")
+                                return;
                             ConvertFormats(item.Path, fileExt, converType, "");
                         }
                         else
@@ -399,7 +406,7 @@ namespace FormatConvert_Mobile.ViewModels
                     {
                         // The extension is kept out of the prompt and added back on save, so a
                         // rename cannot change the file type.
-                        string defName = item.IsDir ? item.Name : item.Name.Replace(Path.GetExtension(item.Name), "");
+                        string defName = item.IsDir ? item.Name : Path.GetFileNameWithoutExtension(item.Name);
                         string newName = await Shell.Current.CurrentPage.DisplayPromptAsync("输入新名称", null, "确定", "取消", "", 128, null, defName);
                         if (newName == null || newName == "")
                             return;
@@ -424,13 +431,15 @@ namespace FormatConvert_Mobile.ViewModels
                 else
                 {
                     // In single-select mode every earlier selection is cleared before the tapped
-                    // item is selected.
+                    // item is selected; one no longer listed (another folder or a search) is only
+                    // unmarked.
                     if (filesPage.IsSingleSelected)
                     {
                         foreach (var selItem in selectedItems)
                         {
                             selItem.OpIcon = "unselected.png";
-                            CurItems[CurItems.IndexOf(selItem)] = selItem;
+                            if (CurItems.Contains(selItem))
+                                CurItems[CurItems.IndexOf(selItem)] = selItem;
                         }
                         selectedItems.Clear();
                         item.OpIcon = "selected.png";
@@ -453,6 +462,7 @@ namespace FormatConvert_Mobile.ViewModels
             }
             catch (Exception ex) {
                 Console.WriteLine(ex.ToString());
+                CrossToastPopUp.Current.ShowToastError("操作失败!", Plugin.Toast.Abstractions.ToastLength.Short);
             }
         }
 
@@ -573,7 +583,7 @@ namespace FormatConvert_Mobile.ViewModels
                     timer.Close();
                     timer = null;
                     // Example: "a.pdf" with outType "png" gives "a.png" in the save root.
-                    string outFile = PathManager.SavePathFile(Path.GetFileName(filePath).Replace(Path.GetExtension(filePath), "." + outType));
+                    string outFile = PathManager.SavePathFile(Path.GetFileNameWithoutExtension(filePath) + "." + outType);
                     await User.Shared().DownloadTaskFile(tid, outFile);
                     if (filePath.ToLower().EndsWith(".pdf") && outType == "png") 
                     {
@@ -582,7 +592,7 @@ namespace FormatConvert_Mobile.ViewModels
                         // same-named folder, replacing any old one, and the zip is deleted.
                         if (extArg == "multi")
                         {
-                            string folderName = outFile.Replace("." + outType, "");
+                            string folderName = Path.ChangeExtension(outFile, null);
                             if (Directory.Exists(folderName))
                             {
                                 Directory.Delete(folderName, true);
@@ -601,6 +611,7 @@ namespace FormatConvert_Mobile.ViewModels
                 {
                     timer.Stop();
                     timer.Close();
+                    timer = null;
                     Device.BeginInvokeOnMainThread(async () =>
                     {
                         await Utils.HideLoading(true);

@@ -88,37 +88,48 @@ namespace FormatConvert_Mobile.ViewModels
                 return;
             }
             bool bSuccessed = true;
-            if (File.Exists(opFile))
+            // A move that fails, such as onto a folder of the file's name, is reported and the
+            // page closes.
+            try
             {
-                if (File.Exists(newPath)) 
+                if (File.Exists(opFile))
                 {
-                    bool rst = await Shell.Current.CurrentPage.DisplayAlert("提示", "新目录已存在同名文件，是否覆盖？", "覆盖", "取消");
-                    if (rst)
+                    if (File.Exists(newPath)) 
                     {
-                        File.Delete(newPath);
+                        bool rst = await Shell.Current.CurrentPage.DisplayAlert("提示", "新目录已存在同名文件，是否覆盖？", "覆盖", "取消");
+                        if (rst)
+                        {
+                            File.Delete(newPath);
+                            File.Move(opFile, newPath);
+                        }
+                        // If the user declines to overwrite, nothing moves, but the page still closes
+                        // without the success toast.
+                        bSuccessed = rst;
+                    }
+                    else
+                    {
                         File.Move(opFile, newPath);
                     }
-                    // If the user declines to overwrite, nothing moves, but the page still closes
-                    // without the success toast.
+                } 
+                else if (Directory.Exists(newPath))
+                {
+                    bool rst = await Shell.Current.CurrentPage.DisplayAlert("提示", "新目录已存在同名文件夹，是否覆盖？", "覆盖", "取消");
+                    if (rst)
+                    {
+                        Directory.Delete(newPath, true);
+                        Directory.Move(opFile, newPath);
+                    }
                     bSuccessed = rst;
-                }
-                else
+                } else 
                 {
-                    File.Move(opFile, newPath);
-                }
-            } 
-            else if (Directory.Exists(newPath))
-            {
-                bool rst = await Shell.Current.CurrentPage.DisplayAlert("提示", "新目录已存在同名文件夹，是否覆盖？", "覆盖", "取消");
-                if (rst)
-                {
-                    Directory.Delete(newPath, true);
                     Directory.Move(opFile, newPath);
                 }
-                bSuccessed = rst;
-            } else 
+            }
+            catch (Exception e)
             {
-                Directory.Move(opFile, newPath);
+                Console.WriteLine(e.ToString());
+                CrossToastPopUp.Current.ShowToastError("移动失败", Plugin.Toast.Abstractions.ToastLength.Short);
+                bSuccessed = false;
             }
             await Shell.Current.CurrentPage.Navigation.PopAsync();
             if (bSuccessed)

@@ -259,7 +259,7 @@ namespace FormatConvert_Mobile.ViewModels
                             // Files are named by their list position, zero padded to three digits
                             // (index 7 becomes "007.jpg"), so sorting by name keeps the user's
                             // order; the padding covers up to 1000 images.
-                            string desPath = Path.Combine(pathDir, mediaFiles.IndexOf(mf).ToString("D3") + Path.GetExtension(mf.Path));
+                            string desPath = Path.Combine(pathDir, Array.IndexOf(mfArray, mf).ToString("D3") + Path.GetExtension(mf.Path));
                             File.Copy(mf.Path, desPath);
                             fileList.Add(Path.GetFileName(desPath));
                         }
@@ -337,16 +337,7 @@ namespace FormatConvert_Mobile.ViewModels
                     });
                     return;
                 }
-
-                // This runs right after polling starts, not after the PDF arrives, so "done" can
-                // show while CheckTaskResult is still waiting.
-                MainThread.BeginInvokeOnMainThread(async () =>
-                {
-                    await Utils.HideLoading(true);
-                    CrossToastPopUp.Current.ShowToastSuccess("处理完成！",
-                        ToastLength.Short);
-                });
-                
+                // From here CheckTaskResult hides the loading and reports the result.
             }).Start();
         }
 
@@ -369,6 +360,9 @@ namespace FormatConvert_Mobile.ViewModels
                 var retData = await User.Shared().CheckTaskResult(tid, "pdf");
                 if((int)retData["status"] == 0)
                 {
+                    // Another tick may have finished while this one waited on the server.
+                    if (timer == null)
+                        return;
                     timer.Stop();
                     timer.Close();
                     timer = null;
@@ -391,6 +385,7 @@ namespace FormatConvert_Mobile.ViewModels
                     {
                         timer.Stop();
                         timer.Close();
+                        timer = null;
                         Device.BeginInvokeOnMainThread(async () =>
                         {
                             await Utils.HideLoading(true);
@@ -574,7 +569,7 @@ namespace FormatConvert_Mobile.ViewModels
                 }
 
                 // 根据地址下载网页
-                string strHtml = GetHtmlFromUrl(retUrl);
+                string strHtml = await Task.Run(() => GetHtmlFromUrl(retUrl));
                 // 解析网页中的图片地址
                 string[] retArray = GetImgsFromHtml(strHtml);
 
@@ -586,6 +581,11 @@ namespace FormatConvert_Mobile.ViewModels
                     if(retImgUrl.StartsWith("//"))
                     {
                         retUrl1 = "http:" + retImgUrl;
+                    }
+                    else if (Uri.TryCreate(new Uri(retUrl), retImgUrl, out Uri absUrl))
+                    {
+                        // Relative sources are resolved against the page's address.
+                        retUrl1 = absUrl.AbsoluteUri;
                     }
                     // 下载图片
                     WebClient client = new WebClient();
@@ -664,8 +664,8 @@ namespace FormatConvert_Mobile.ViewModels
             catch (WebException webExc)
             {
                 Console.WriteLine(webExc.Message.ToString());
-                // A failed download returns an empty string, which yields no image matches.
-                return "";
+                // A failed download is passed on, so the caller reports it.
+                throw;
             }
         }
 

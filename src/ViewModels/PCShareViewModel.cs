@@ -63,8 +63,7 @@ namespace FormatConvert_Mobile.ViewModels
             // 监听
             FileServer.FileItemAddedDelegate += (FileItem fi, string path) =>
             {
-                // Each added file replaces the list, so it holds only the most recent upload.
-                FileItems.Clear();
+                // Each added file joins the list, so several uploads are all listed.
                 FileItems.Add(fi);
             };
 

@@ -156,6 +156,8 @@ namespace FormatConvert_Mobile.ViewModels
                         ConvertFormats(item.Path, "pdf", "png", "");
                     else if(ret == "多张图")
                         ConvertFormats(item.Path, "pdf", "png", "multi");
+                    else if(ret == "html")
+                        ConvertFormats(item.Path, "pdf", "html", "");
                     else if(ret == "vsdx")
                         ConvertFormats(item.Path, "pdf", "vsdx", "");
                     else if(ret == "epub")
@@ -291,13 +293,13 @@ namespace FormatConvert_Mobile.ViewModels
                     timer = null;
                     // The output name reuses the input name with outType as its extension and is
                     // placed in the save directory.
-                    var outFile = PathManager.SavePathFile(Path.GetFileName(filePath).Replace(Path.GetExtension(filePath), "."+outType));
+                    var outFile = PathManager.SavePathFile(Path.GetFileNameWithoutExtension(filePath) + "."+outType);
                     await User.Shared().DownloadTaskFile(tid, outFile);
                     // Multi-page images arrive as a zip. It is unpacked into a folder named after
                     // the output file, replacing any earlier folder, and the zip is then deleted.
                     if (filePath.ToLower().EndsWith(".pdf") && outType == "png" && retJson["extArg"].ToString()=="multi")
                     {
-                        var imgDir = outFile.Replace("."+outType, "");
+                        var imgDir = Path.ChangeExtension(outFile, null);
                         if (Directory.Exists(imgDir))
                             Directory.Delete(imgDir, true);
                         Directory.CreateDirectory(imgDir);
@@ -314,6 +316,7 @@ namespace FormatConvert_Mobile.ViewModels
                     {
                         timer.Stop();
                         timer.Close();
+                        timer = null;
                         Device.BeginInvokeOnMainThread(async () => {
                             await Utils.HideLoading();
                             CrossToastPopUp.Current.ShowToastError("转换失败!", ToastLength.Short);

@@ -72,9 +72,9 @@ namespace FormatConvert_Mobile.ViewModels
         bool isRefreshing;
         public bool IsRefreshing {
             get { return isRefreshing; }
-            // The setter raises the change notification but does not store the value, so the
-            // getter keeps returning false.
-            set { OnPropertyChanged("IsRefreshing"); }
+            // The change is raised even for an unchanged value, so the view's own refresh state
+            // (the binding is one way) is set back when a refresh ends.
+            set { isRefreshing = value; OnPropertyChanged("IsRefreshing"); }
         }
         public UserViewModel()
         {

@@ -99,6 +99,8 @@ namespace FormatConvert_Mobile.Tests
             await app.MakeVip();
             Directory.CreateDirectory(PathManager.SavePathFile("docs"));
             File.WriteAllText(PathManager.SavePathFile("scan.pdf"), "%PDF-1.4");
+            File.WriteAllText(PathManager.SavePathFile("docs/inner.pdf"), "%PDF-inner");
+            File.WriteAllText(PathManager.SavePathFile("note.docx"), "words");
 
             await app.Tap("PDF转Word");
             await app.Answer("选择文件", "文件库选择");
@@ -107,11 +109,21 @@ namespace FormatConvert_Mobile.Tests
 
             await app.Tap("PDF转Word");
             await app.Answer("选择文件", "文件库选择");
+            await app.Tap("note.docx", 1);
+            await app.Tap("button 使用");
+            await app.Answer("请选择Pdf文件", "确定");
+
+            // the choice moves from a file in one folder to a file in another
+            await app.Tap("PDF转Word");
+            await app.Answer("选择文件", "文件库选择");
             await app.Tap("scan.pdf", 1);
+            await app.Tap("docs");
+            await app.Tap("inner.pdf", 1);
             await app.Tap("button 使用");
 
             await app.Toast("success: 转换成功!");
-            Assert.Equal("%PDF-1.4", File.ReadAllText(PathManager.SavePathFile("scan.docx")));
+            Assert.Equal("%PDF-inner", File.ReadAllText(PathManager.SavePathFile("inner.docx")));
+            Assert.False(File.Exists(PathManager.SavePathFile("scan.docx")));
         }
 
         [Fact]

@@ -63,6 +63,7 @@ namespace FormatConvert_Mobile.Tests
 
             await app.Tap("toolbar 转换");
             await app.Toast("success: 转换成功!", 20);
+            Assert.DoesNotContain("success: 处理完成！", app.Phone.Toasts);
             string pdf = Assert.Single(Directory.GetFiles(PathManager.SavePath(), "*.pdf"));
             using var zip = ZipFile.OpenRead(pdf);
             Assert.Equal(new[] { "000.png", "001.png", "002.png", "003.png", "004.png", "005.png" }, zip.Entries.Select(e => e.Name).OrderBy(n => n));

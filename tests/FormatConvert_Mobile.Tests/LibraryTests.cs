@@ -65,6 +65,8 @@ namespace FormatConvert_Mobile.Tests
         public async Task J08_AnItemIsConvertedSharedMovedRenamedAndDeleted()
         {
             await using var app = await StartInTheLibrary(vip: true);
+            File.WriteAllText(PathManager.SavePathFile("model.gltf"), "{}");
+            Directory.CreateDirectory(PathManager.SavePathFile("files/b.txt"));
 
             await app.Tap("b.txt", 1);
             await app.Answer("sheet", "转换格式");
@@ -84,6 +86,19 @@ namespace FormatConvert_Mobile.Tests
             await app.Toast("success: 移动成功");
             Assert.True(File.Exists(PathManager.SavePathFile("files/a.pdf")));
             Assert.DoesNotContain("a.pdf", await Names(app));
+
+            // a folder of the file's name is in the way
+            await app.Tap("b.txt", 1);
+            await app.Answer("sheet", "移动");
+            await app.Tap("files");
+            await app.Tap("toolbar 移动");
+            await app.Toast("error: 移动失败");
+            Assert.True(File.Exists(PathManager.SavePathFile("b.txt")));
+
+            await app.Tap("model.gltf", 1);
+            await app.Answer("sheet", "转换格式");
+            await app.Answer("选择转换格式", "取消");
+            Assert.DoesNotContain("处理中...", (await app.Screen()).Text);
 
             // the next move goes up out of "files" onto a name that is there already
             File.WriteAllText(PathManager.SavePathFile("inner.docx"), "new");
@@ -150,6 +165,12 @@ namespace FormatConvert_Mobile.Tests
 
             await app.Toast("success: 转换成功!");
             Assert.Equal("from another app", File.ReadAllText(PathManager.SavePathFile("shared.pdf")));
+
+            await app.Phone.ShareIntoApp(app.MakeFile("page.pdf", "%PDF"));
+            await app.Phone.WaitFor(() => Screen.Current().Text.Contains("page.pdf"));
+            await app.Tap("page.pdf", 1);
+            await app.Answer("选择转换类型", "html");
+            await app.Phone.WaitFor(() => File.Exists(PathManager.SavePathFile("page.html")));
         }
     }
 }

@@ -125,7 +125,9 @@ namespace FormatConvert_Mobile.Tests
             Assert.Contains("\"share\"", await (await Post("init")).Content.ReadAsStringAsync());
             await browser.GetStringAsync("dir/root");
             await Upload("letter.docx", "dear");
-            await app.Phone.WaitFor(() => Screen.Current().Text.Contains("letter.docx"));
+            await Upload("memo.docx", "note");
+            await app.Phone.WaitFor(() => Screen.Current().Text.Contains("memo.docx"));
+            Assert.Contains("letter.docx", (await app.Screen()).Text);
 
             await app.Tap("toolbar 完成");
             await app.Toast("success: 转换成功!");
