@@ -83,6 +83,11 @@ namespace FormatConvert_Mobile.Views
             {
                 return;
             }
+            // A dismissed format sheet (3D) gives no output type, so nothing is converted.
+            if (string.IsNullOrEmpty(outType) || outType == "取消")
+            {
+                return;
+            }
 
             // Entries meant for pdf input reject any file whose extension is not pdf.
             if (inType == "pdf" && srcType != inType)
@@ -247,8 +252,6 @@ namespace FormatConvert_Mobile.Views
                     {
                         inFileType = Path.GetExtension(filePath).Replace(".", "").ToLower();
                         outFileType = await DisplayActionSheet("选择转换格式", "取消", "", new string[] { "3ds", "fbx", "dae", "amf", "rvm", "drc", "gltf", "obj", "ply", "u3d", "stl" });
-                        if (string.IsNullOrEmpty(outFileType) || outFileType == "取消")
-                            return;
                     }
 
                     ConvertFormats(filePath, inFileType, outFileType, extArg);
@@ -371,8 +374,6 @@ namespace FormatConvert_Mobile.Views
                 {
                     inFileType = Path.GetExtension(sPath).Replace(".", "").ToLower();
                     outFileType = await DisplayActionSheet("选择转换格式", "取消", "", new string[] { "3ds", "fbx", "dae", "amf", "rvm", "drc", "gltf", "obj", "ply", "u3d", "stl" });
-                    if (string.IsNullOrEmpty(outFileType) || outFileType == "取消")
-                        return;
                 }
                 ConvertFormats(fileItems.First().Path, inFileType, outFileType, extArg);
             };
@@ -498,8 +499,6 @@ namespace FormatConvert_Mobile.Views
                  {
                      inFileType = Path.GetExtension(sPath).Replace(".", "").ToLower();
                      outFileType = await DisplayActionSheet("选择转换格式", "取消", "", new string[] { "3ds", "fbx", "dae", "amf", "rvm", "drc", "gltf", "obj", "ply", "u3d", "stl" });
-                     if (string.IsNullOrEmpty(outFileType) || outFileType == "取消")
-                         return;
                  }
                  ConvertFormats(sPath, inFileType, outFileType, extArg);
              };
