@@ -1,13 +1,14 @@
-namespace FormatConvert_Mobile.Views {
-    using Xamarin.Forms;
-    using Xamarin.Forms.Xaml;
-    
-    
-    [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
-    public partial class FeedbackPage : global::Xamarin.Forms.ContentPage {
-        
-        public FeedbackPage() {
-            this.InitializeComponent();
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace FormatConvert_Mobile.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class FeedbackPage : ContentPage
+    {
+        public FeedbackPage()
+        {
+            InitializeComponent();
         }
 
         /// <summary>

@@ -1,17 +1,24 @@
-namespace FormatConvert_Mobile.Views {
-    
-    
-    [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
-    public partial class PCSharePage : global::Xamarin.Forms.ContentPage {
-        
-        public System.Action<System.Collections.Generic.List<FormatConvert_Mobile.ViewModels.FileItem>> SelectedEvent;
-        
-        public PCSharePage() {
+using System;
+using System.Collections.Generic;
+using FormatConvert_Mobile.ViewModels;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace FormatConvert_Mobile.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class PCSharePage : ContentPage
+    {
+        public Action<List<FileItem>> SelectedEvent;
+
+        public PCSharePage()
+        {
             // Builds the XAML tree and its view model binding context.
-            this.InitializeComponent();
+            InitializeComponent();
         }
 
-        protected override void OnDisappearing() {
+        protected override void OnDisappearing()
+        {
             base.OnDisappearing();
             // This also runs when another page is pushed over this one, so the file server stops
             // then as well.
