@@ -347,36 +347,36 @@ namespace FormatConvert_Mobile.ViewModels
                         string fileExt = Path.GetExtension(item.Path).Replace(".", "").ToLower();
                         if (fileExt == "pdf")
                         {
-                            string converType = await filesPage.DisplayActionSheet("选择转换类型", "取消", null, new string[] { "docx", "xlsx", "pptx", "1张长图", "多张图", "html", "vsdx", "epub" });
-                            if (converType == "docx")
+                            string convertType = await filesPage.DisplayActionSheet("选择转换类型", "取消", null, new string[] { "docx", "xlsx", "pptx", "1张长图", "多张图", "html", "vsdx", "epub" });
+                            if (convertType == "docx")
                             {
                                 ConvertFormats(item.Path, "pdf", "docx", "");
                             }
-                            else if (converType == "xlsx")
+                            else if (convertType == "xlsx")
                             {
                                 ConvertFormats(item.Path, "pdf", "xlsx", "");
                             }
-                            else if (converType == "pptx")
+                            else if (convertType == "pptx")
                             {
                                 ConvertFormats(item.Path, "pdf", "pptx", "");
                             }
-                            else if (converType == "1张长图")
+                            else if (convertType == "1张长图")
                             {
                                 ConvertFormats(item.Path, "pdf", "png", "");
                             }
-                            else if (converType == "多张图")
+                            else if (convertType == "多张图")
                             {
                                 ConvertFormats(item.Path, "pdf", "png", "multi");
                             }
-                            else if (converType == "html")
+                            else if (convertType == "html")
                             {
                                 ConvertFormats(item.Path, "pdf", "html", "");
                             }
-                            else if (converType == "vsdx")
+                            else if (convertType == "vsdx")
                             {
                                 ConvertFormats(item.Path, "pdf", "vsdx", "");
                             }
-                            else if (converType == "epub")
+                            else if (convertType == "epub")
                             {
                                 ConvertFormats(item.Path, "pdf", "epub", "");
                             }
@@ -387,11 +387,11 @@ namespace FormatConvert_Mobile.ViewModels
                         // is 3d support?
                         if (HomePage.types["3d"].Contains(fileExt))
                         {
-                            string converType = await Shell.Current.CurrentPage.DisplayActionSheet("选择转换格式", "取消", "", new string[] { "3ds", "fbx", "dae", "amf", "rvm", "drc", "gltf", "obj", "ply", "u3d", "stl" });
+                            string convertType = await Shell.Current.CurrentPage.DisplayActionSheet("选择转换格式", "取消", "", new string[] { "3ds", "fbx", "dae", "amf", "rvm", "drc", "gltf", "obj", "ply", "u3d", "stl" });
                             // A dismissed sheet gives no output format.
-                            if (string.IsNullOrEmpty(converType) || converType == "取消")
+                            if (string.IsNullOrEmpty(convertType) || convertType == "取消")
                                 return;
-                            ConvertFormats(item.Path, fileExt, converType, "");
+                            ConvertFormats(item.Path, fileExt, convertType, "");
                         }
                         else
                         {

@@ -87,7 +87,7 @@ namespace FormatConvert_Mobile.ViewModels
             {
                 return;
             }
-            bool bSuccessed = true;
+            bool bSucceeded = true;
             // A move that fails, such as onto a folder of the file's name, is reported and the
             // page closes.
             try
@@ -104,7 +104,7 @@ namespace FormatConvert_Mobile.ViewModels
                         }
                         // If the user declines to overwrite, nothing moves, but the page still closes
                         // without the success toast.
-                        bSuccessed = rst;
+                        bSucceeded = rst;
                     }
                     else
                     {
@@ -119,7 +119,7 @@ namespace FormatConvert_Mobile.ViewModels
                         Directory.Delete(newPath, true);
                         Directory.Move(opFile, newPath);
                     }
-                    bSuccessed = rst;
+                    bSucceeded = rst;
                 } else 
                 {
                     Directory.Move(opFile, newPath);
@@ -129,10 +129,10 @@ namespace FormatConvert_Mobile.ViewModels
             {
                 Console.WriteLine(e.ToString());
                 CrossToastPopUp.Current.ShowToastError("移动失败", Plugin.Toast.Abstractions.ToastLength.Short);
-                bSuccessed = false;
+                bSucceeded = false;
             }
             await Shell.Current.CurrentPage.Navigation.PopAsync();
-            if (bSuccessed)
+            if (bSucceeded)
             {
                 CrossToastPopUp.Current.ShowToastSuccess("移动成功", Plugin.Toast.Abstractions.ToastLength.Short);
             }

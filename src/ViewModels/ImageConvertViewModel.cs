@@ -28,7 +28,7 @@ namespace FormatConvert_Mobile.ViewModels
     /// </summary>
     public class ImageConvertViewModel : BaseViewModel
     {
-        public Command<MediaFile> ItemCickedCommand { get; }
+        public Command<MediaFile> ItemClickedCommand { get; }
         public Command<MediaFile> ItemDeleteCommand { get; }
 
         ObservableCollection<MediaFile> mediaFiles;
@@ -48,7 +48,7 @@ namespace FormatConvert_Mobile.ViewModels
 
         bool isGifExported = false;
 
-        public Command<Frame> TypeCickedCommand { get; set; }
+        public Command<Frame> TypeClickedCommand { get; set; }
 
         public double BorderWidth
         {
@@ -115,7 +115,7 @@ namespace FormatConvert_Mobile.ViewModels
 
         public ImageConvertViewModel()
         {
-            ItemCickedCommand = new Command<MediaFile>(async (MediaFile mf)=> {
+            ItemClickedCommand = new Command<MediaFile>(async (MediaFile mf)=> {
                 var extService = DependencyService.Get<IExtService>();
                 if(mf.Path == "[*]")
                 {

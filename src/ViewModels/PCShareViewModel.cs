@@ -26,7 +26,7 @@ namespace FormatConvert_Mobile.ViewModels
 
         public Command FinishedCommand { get; }
 
-        public Command<FileItem> ItemCickedCommand { get; }
+        public Command<FileItem> ItemClickedCommand { get; }
 
         public Command<FileItem> ItemDeleteCommand { get; }
         
@@ -67,7 +67,7 @@ namespace FormatConvert_Mobile.ViewModels
                 FileItems.Add(fi);
             };
 
-            ItemCickedCommand = new Command<FileItem>(async (FileItem fi)=> {
+            ItemClickedCommand = new Command<FileItem>(async (FileItem fi)=> {
                 var extService = DependencyService.Get<IExtService>();
                 var imagArray = new List<string>();
                 foreach (FileItem m in fileItems)

@@ -11,10 +11,10 @@ namespace FormatConvert_Mobile.ViewModels
         public string PriceText{get;set;}
         public string DescText{get;set;}
 
-        Color borderColer;
+        Color borderColor;
         public Color BorderColor {
-            get => borderColer;
-            set { SetProperty(ref borderColer, value); }
+            get => borderColor;
+            set { SetProperty(ref borderColor, value); }
         }
         bool isSelected;
         public bool IsSelected {

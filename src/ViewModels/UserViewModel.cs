@@ -113,15 +113,15 @@ namespace FormatConvert_Mobile.ViewModels
         /// </summary>
         public void OnDisappearing()
         {
-            bHidding = true;
+            bHiding = true;
         }
 
 
         bool needUpdate = false;
-        bool bHidding = false;
+        bool bHiding = false;
         public void OnAppearing()
         {
-            bHidding = false;
+            bHiding = false;
             if(needUpdate)
             {
                 needUpdate = false;
@@ -131,7 +131,7 @@ namespace FormatConvert_Mobile.ViewModels
 
         public void UserInfoChanged()
         {
-            if(bHidding)
+            if(bHiding)
             {
                 needUpdate = true;
                 return;

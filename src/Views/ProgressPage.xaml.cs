@@ -30,9 +30,9 @@ namespace FormatConvert_Mobile.Views
         /// <summary>
         /// Value goes straight to the gauge without clamping or scaling.
         /// </summary>
-        public void SetProgress(float persent)
+        public void SetProgress(float percent)
         {
-            progressControl.Progress = persent;
+            progressControl.Progress = percent;
         }
         public void SetText(string text)
         {
