@@ -29,14 +29,14 @@ namespace FormatConvert_Mobile
             string ext = Path.GetExtension(relPath);
             try{
                 if (new List<string> { ".png", ".jpg" }.Contains(ext)) {
-                    string PngName = md5(relPath) + ".png";
-                    string PngPath = PathManager.ThumbPathFile(PngName);
-                    if (!File.Exists(PngPath)){
+                    string pngName = md5(relPath) + ".png";
+                    string pngPath = PathManager.ThumbPathFile(pngName);
+                    if (!File.Exists(pngPath)){
                         Console.WriteLine("GenerateThumb begin : " + relPath);
-                        var ext2 = DependencyService.Get<IExtService>();
-                        ext2.ResizeImage(filePath, PngPath, 180, 180, true);
+                        var extService = DependencyService.Get<IExtService>();
+                        extService.ResizeImage(filePath, pngPath, 180, 180, true);
                     }
-                    return PngPath;
+                    return pngPath;
                 }
 
                 //返回对应文件类型的图标
@@ -94,11 +94,11 @@ namespace FormatConvert_Mobile
 
             if (supportTypes.Contains(ext)) return filePath;
 
-            var PngName = md5(PathManager.RelativePath(filePath).ToLower()) + ".png";
-            var pngPath = PathManager.PreviewPathFile(PngName);
+            var pngName = md5(PathManager.RelativePath(filePath).ToLower()) + ".png";
+            var pngPath = PathManager.PreviewPathFile(pngName);
             if (!File.Exists(pngPath) & bConvert) {
-                var ext2 = DependencyService.Get<IExtService>();
-                ext2.ResizeImage(filePath, pngPath, 1024, 1024, true);
+                var extService = DependencyService.Get<IExtService>();
+                extService.ResizeImage(filePath, pngPath, 1024, 1024, true);
 
             }
             return pngPath;

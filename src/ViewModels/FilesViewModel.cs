@@ -139,7 +139,7 @@ namespace FormatConvert_Mobile.ViewModels
             bool isBrowser = ((FilesPage)Shell.Current.CurrentPage).IsBrowser;
 
             string[] entries = Directory.GetFileSystemEntries(path);
-            List<FileItem> fatList = new List<FileItem>();
+            List<FileItem> itemList = new List<FileItem>();
             foreach (string entry in entries)
             {
                 var fInfo = new FileInfo(entry);
@@ -168,7 +168,7 @@ namespace FormatConvert_Mobile.ViewModels
                     ModifyTime = sMT
                 };
 
-                fatList.Add(item);
+                itemList.Add(item);
             }
             switch (sortType)
             {
@@ -176,19 +176,19 @@ namespace FormatConvert_Mobile.ViewModels
                     {
                         // The timestamp format sorts as text in date order; Reverse puts the
                         // newest first.
-                        CurItems = new ObservableCollection<FileItem>(fatList.OrderBy(i => i.ModifyTime).Reverse());
+                        CurItems = new ObservableCollection<FileItem>(itemList.OrderBy(i => i.ModifyTime).Reverse());
                         orgItems = CurItems;
                     }
                     break;
                 case 1:
                     {
-                        CurItems = new ObservableCollection<FileItem>(fatList.OrderBy(i => i.Name));
+                        CurItems = new ObservableCollection<FileItem>(itemList.OrderBy(i => i.Name));
                         orgItems = CurItems;
                     }
                     break;
                 case 2:
                     {
-                        CurItems = new ObservableCollection<FileItem>(fatList.OrderBy(i => Path.GetExtension(i.Name)));
+                        CurItems = new ObservableCollection<FileItem>(itemList.OrderBy(i => Path.GetExtension(i.Name)));
                         orgItems = CurItems;
                     }
                     break;
@@ -503,11 +503,11 @@ namespace FormatConvert_Mobile.ViewModels
                 Utils.ShowLoading("处理中...", false);
                 new System.Threading.Thread(new System.Threading.ThreadStart(async () => 
                 {
-                    JObject val = await User.Shared().CreateTask(inFile, outType, extArg);
-                    if ((int)val["status"] == 1)
+                    JObject retJson = await User.Shared().CreateTask(inFile, outType, extArg);
+                    if ((int)retJson["status"] == 1)
                     {
-                        string tid = val["pid"].ToString();
-                        int statusCode = (int)val["statusCode"];
+                        string tid = retJson["pid"].ToString();
+                        int statusCode = (int)retJson["statusCode"];
                         // A statusCode of 0 needs the file uploaded before polling; 2 skips the
                         // upload and polls at once; anything else is a failure.
                         if (statusCode == 0)

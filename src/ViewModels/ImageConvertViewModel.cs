@@ -147,13 +147,13 @@ namespace FormatConvert_Mobile.ViewModels
                 {
                     // The preview list skips "[*]", while the start index comes from the full
                     // collection; both match only while "[*]" is the last entry.
-                    var imagArray = new List<string>();
+                    var imageArray = new List<string>();
                     foreach(MediaFile m in mediaFiles)
                     {
                         if(m.Path != "[*]")
-                            imagArray.Add(ThumbManager.PreviewForImage(m.Path, true));
+                            imageArray.Add(ThumbManager.PreviewForImage(m.Path, true));
                     }
-                    extService.PreviewImages(imagArray.ToArray(), mediaFiles.IndexOf(mf));
+                    extService.PreviewImages(imageArray.ToArray(), mediaFiles.IndexOf(mf));
                 }
             });
 
@@ -575,22 +575,22 @@ namespace FormatConvert_Mobile.ViewModels
 
                 foreach(string retImgUrl in retArray)
                 {
-                    string retUrl1 = retImgUrl;
+                    string imgUrl = retImgUrl;
                     // Protocol-relative sources such as "//host/a.png" are given the http scheme
                     // before downloading.
                     if(retImgUrl.StartsWith("//"))
                     {
-                        retUrl1 = "http:" + retImgUrl;
+                        imgUrl = "http:" + retImgUrl;
                     }
                     else if (Uri.TryCreate(new Uri(retUrl), retImgUrl, out Uri absUrl))
                     {
                         // Relative sources are resolved against the page's address.
-                        retUrl1 = absUrl.AbsoluteUri;
+                        imgUrl = absUrl.AbsoluteUri;
                     }
                     // 下载图片
                     WebClient client = new WebClient();
                     client.Credentials = CredentialCache.DefaultNetworkCredentials;
-                    string md5Name = ThumbManager.md5(retUrl1);
+                    string md5Name = ThumbManager.md5(imgUrl);
                     md5Name = md5Name.Replace("-", "");
 
                     string filePath = PathManager.TempPathFile(md5Name);
@@ -599,7 +599,7 @@ namespace FormatConvert_Mobile.ViewModels
                     try
                     {
                         // 先根据地址生成文件名
-                        await client.DownloadFileTaskAsync(retUrl1, filePath);
+                        await client.DownloadFileTaskAsync(imgUrl, filePath);
                         // 根据 content-type 修改
                         string ext = ExtensionFromContentType(client.ResponseHeaders["content-type"]);
 

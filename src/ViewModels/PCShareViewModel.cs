@@ -69,12 +69,12 @@ namespace FormatConvert_Mobile.ViewModels
 
             ItemClickedCommand = new Command<FileItem>(async (FileItem fi)=> {
                 var extService = DependencyService.Get<IExtService>();
-                var imagArray = new List<string>();
+                var imageArray = new List<string>();
                 foreach (FileItem m in fileItems)
                 {
-                        imagArray.Add(ThumbManager.PreviewForImage(m.Path, true));
+                        imageArray.Add(ThumbManager.PreviewForImage(m.Path, true));
                 }
-                extService.PreviewImages(imagArray.ToArray(), fileItems.IndexOf(fi));
+                extService.PreviewImages(imageArray.ToArray(), fileItems.IndexOf(fi));
             });
 
             FileServer.FileItemRemovedDelegate += (string fullPath, string path) =>
@@ -97,11 +97,11 @@ namespace FormatConvert_Mobile.ViewModels
         {
             Console.WriteLine("OnFinished");
             // The page is captured before popping, because CurrentPage changes after PopAsync.
-            var hp = (PCSharePage)Shell.Current.CurrentPage;
+            var pcSharePage = (PCSharePage)Shell.Current.CurrentPage;
             await Shell.Current.CurrentPage.Navigation.PopAsync();
-            if (hp.SelectedEvent != null)
+            if (pcSharePage.SelectedEvent != null)
             {
-                hp.SelectedEvent(fileItems.ToList());
+                pcSharePage.SelectedEvent(fileItems.ToList());
             }
         }
 

@@ -91,8 +91,8 @@ namespace FormatConvert_Mobile.ViewModels
                     // other login type uses LoginAsync.
                     if(UserDefault.Shared().ObjectForKey("loginType", "") == "account")
                     {
-                        var password = UserDefault.Shared().ObjectForKey("account", "");
-                        await User.Shared().LoginAccount(password, null);
+                        var account = UserDefault.Shared().ObjectForKey("account", "");
+                        await User.Shared().LoginAccount(account, null);
                     }
                     else
                     {

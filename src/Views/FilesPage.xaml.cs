@@ -72,13 +72,13 @@ namespace FormatConvert_Mobile.Views
             base.OnAppearing();
 
             // The cast relies on the view model that the XAML assigns as BindingContext.
-            var con = (FilesViewModel)BindingContext;
+            var vm = (FilesViewModel)BindingContext;
             string pathSaved = PathManager.SavePath();
-            con.LoadPath(pathSaved);
+            vm.LoadPath(pathSaved);
 
             if( bRestoreServer )
             {
-                con.StartServer();
+                vm.StartServer();
             }
             // Clear the flag after use, so a later appearance restarts the server only if the last
             // disappearance stopped a running one.
@@ -88,15 +88,15 @@ namespace FormatConvert_Mobile.Views
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
-            var con = (FilesViewModel)BindingContext;
+            var vm = (FilesViewModel)BindingContext;
             // Record whether the server was actually running when it stopped, so it is restarted
             // only in that case.
-            bRestoreServer = con.StopServer();
+            bRestoreServer = vm.StopServer();
         }
 
         public void OnSelectedTabIndexChanged(Object sender, EventArgs args)
         {
-            var con = (FilesViewModel)BindingContext;
+            var vm = (FilesViewModel)BindingContext;
             var selArgs = (SelectedPositionChangedEventArgs)args;
             var theTabHost = (Sharpnado.Tabs.TabHostView )sender;
 
@@ -104,31 +104,31 @@ namespace FormatConvert_Mobile.Views
             // means a sort order or a layout type.
             if( sender == scSort )
             {
-                con.OnSorted((Int32)selArgs.SelectedPosition);
+                vm.OnSorted((Int32)selArgs.SelectedPosition);
             }
             else if( sender == scLayout )
             {
-                con.OnLayoutType((Int32)selArgs.SelectedPosition);
+                vm.OnLayoutType((Int32)selArgs.SelectedPosition);
             }
         }
 
         public void OnSearchButtonPressed(Object sender, EventArgs args)
         {
             var theSearch = (SearchBar)sender;
-            var con = (FilesViewModel)BindingContext;
-            con.OnSearch(theSearch.Text);
+            var vm = (FilesViewModel)BindingContext;
+            vm.OnSearch(theSearch.Text);
         }
 
 
         public void OnTextChanged(Object sender, EventArgs args)
         {
             var theSearch = (SearchBar)sender;
-            var con = (FilesViewModel)BindingContext;
+            var vm = (FilesViewModel)BindingContext;
             // Only a cleared box searches on each change, which restores the full list; any other
             // text waits for the search button.
             if (theSearch.Text == "")
             {
-                con.OnSearch(theSearch.Text);
+                vm.OnSearch(theSearch.Text);
             }
         }
     }

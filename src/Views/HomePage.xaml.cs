@@ -206,10 +206,10 @@ namespace FormatConvert_Mobile.Views
             {
                 // The tap parameter has the form "in,out[,extra]", for example "pdf,png,multi".
                 // With fewer than two parts the indexing throws, and the catch below swallows it.
-                string[] args2 = ((args as TappedEventArgs).Parameter).ToString().Split(',');
-                string inFileType = args2[0];
-                string outFileType = args2[1];
-                string extArg = args2.Length >= 3 ? args2[2] : "";
+                string[] tapArgs = ((args as TappedEventArgs).Parameter).ToString().Split(',');
+                string inFileType = tapArgs[0];
+                string outFileType = tapArgs[1];
+                string extArg = tapArgs.Length >= 3 ? tapArgs[2] : "";
 
 
                 // inFileType must be a key in types, or a KeyNotFoundException ends up in the
@@ -352,10 +352,10 @@ namespace FormatConvert_Mobile.Views
             }
             FilesPage filesPage = new FilesPage(false, true);
             Navigation.PushAsync(filesPage);
-            string[] args2 = ((args as TappedEventArgs).Parameter).ToString().Split(',');
-            string inFileType = args2[0];
-            string outFileType = args2[1];
-            string extArg = args2.Length >= 3 ? args2[2] : "";
+            string[] tapArgs = ((args as TappedEventArgs).Parameter).ToString().Split(',');
+            string inFileType = tapArgs[0];
+            string outFileType = tapArgs[1];
+            string extArg = tapArgs.Length >= 3 ? tapArgs[2] : "";
 
             // The handler fires when the files page reports a selection. Only the first selected
             // item is converted.
@@ -480,10 +480,10 @@ namespace FormatConvert_Mobile.Views
                 Shell.Current.DisplayAlert("提示", "未登录，请检查您的网络!", "确定");
                 return;
             }
-            string[] args2 = ((args as TappedEventArgs).Parameter).ToString().Split(',');
-            string inFileType = args2[0];
-            string outFileType = args2[1];
-            string extArg = args2.Length >= 3 ? args2[2] : "";
+            string[] tapArgs = ((args as TappedEventArgs).Parameter).ToString().Split(',');
+            string inFileType = tapArgs[0];
+            string outFileType = tapArgs[1];
+            string extArg = tapArgs.Length >= 3 ? tapArgs[2] : "";
 
             PCSharePage uploadPage = new PCSharePage();
             Navigation.PushAsync(uploadPage);
