@@ -280,7 +280,6 @@ namespace FormatConvert_Mobile.ViewModels
             {
                 IExtService extService = DependencyService.Get<IExtService>(DependencyFetchTarget.GlobalInstance);
                 List<string> srcFiles = new List<string>();
-                List<string> dstFiles = new List<string>();
                 int srcIdx = 0;
                 {
                     int cnt = 0;
@@ -295,8 +294,6 @@ namespace FormatConvert_Mobile.ViewModels
                             srcIdx = cnt;
                         }
                         srcFiles.Add(it.Path);
-
-                        dstFiles.Add(it.Path);
                         ++cnt;
                     }
                 }
@@ -501,7 +498,7 @@ namespace FormatConvert_Mobile.ViewModels
                     return;
                 }
                 Utils.ShowLoading("处理中...", false);
-                new System.Threading.Thread(new System.Threading.ThreadStart(async () => 
+                new System.Threading.Thread(async () => 
                 {
                     JObject retJson = await User.Shared().CreateTask(inFile, outType, extArg);
                     if ((int)retJson["status"] == 1)
@@ -555,7 +552,7 @@ namespace FormatConvert_Mobile.ViewModels
                             CrossToastPopUp.Current.ShowToastError("转换失败!", Plugin.Toast.Abstractions.ToastLength.Short);
                         });
                     }
-                })).Start();
+                }).Start();
             }
         }
 
@@ -568,7 +565,7 @@ namespace FormatConvert_Mobile.ViewModels
             Timer timer = new Timer();
             timer.Interval = 4000;
             int retryCount = 0;
-            timer.Elapsed += new ElapsedEventHandler(async (object e, ElapsedEventArgs i) =>
+            timer.Elapsed += async (object e, ElapsedEventArgs i) =>
             {
                 // Elapsed can fire again while an await is still running, so a null timer marks
                 // that polling has already finished.
@@ -619,7 +616,7 @@ namespace FormatConvert_Mobile.ViewModels
                     });
                 }
                 retryCount++;
-            });
+            };
 
             timer.Start();
         }

@@ -276,7 +276,7 @@ namespace FormatConvert_Mobile.ViewModels
         void CheckTaskResult(string tid, string filePath, string outType)
         {
             var timer = new System.Timers.Timer();
-            timer.Interval = (int) 4000;
+            timer.Interval = 4000;
             int retryCount = 0;
             timer.Elapsed += async (object e, ElapsedEventArgs i) => {
                 // Elapsed can fire again while an earlier callback is still awaiting. A null timer

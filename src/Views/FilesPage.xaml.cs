@@ -98,7 +98,6 @@ namespace FormatConvert_Mobile.Views
         {
             var vm = (FilesViewModel)BindingContext;
             var selArgs = (SelectedPositionChangedEventArgs)args;
-            var theTabHost = (Sharpnado.Tabs.TabHostView )sender;
 
             // Both tab hosts share this handler, so the sender decides whether the segment index
             // means a sort order or a layout type.

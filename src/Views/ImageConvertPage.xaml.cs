@@ -37,8 +37,6 @@ namespace FormatConvert_Mobile.Views
 
         private void OnCollectionViewSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var previous = e.PreviousSelection;
-            var current = e.CurrentSelection;
         }
 
         void OnPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
