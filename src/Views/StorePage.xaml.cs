@@ -191,7 +191,7 @@ namespace FormatConvert_Mobile.Views
 		}
 
 		// 隐私政策
-		public void OnYisi(Object sender, EventArgs args)
+		public void OnPrivacyPolicy(Object sender, EventArgs args)
 		{
             IExtService extService = DependencyService.Get<IExtService>();
 			// The "xiaomi" channel gets its own policy and terms pages; every other channel uses
@@ -207,7 +207,7 @@ namespace FormatConvert_Mobile.Views
 		}
 
 		// 服务条款
-		public void OnFwtk(Object sender, EventArgs args)
+		public void OnTermsOfService(Object sender, EventArgs args)
 		{
 			IExtService extService = DependencyService.Get<IExtService>();
 			if (User.mk == "xiaomi")

@@ -42,7 +42,7 @@ namespace FormatConvert_Mobile.Views
             }
 
         }
-        public void OnYisi(object sender, EventArgs args)
+        public void OnPrivacyPolicy(object sender, EventArgs args)
         {
             IExtService extService = DependencyService.Get<IExtService>();
             // Only the "xiaomi" channel gets the page without the "a" prefix; every other value,
@@ -56,10 +56,10 @@ namespace FormatConvert_Mobile.Views
                 extService.OpenUrl("https://service.example/Formatconvert/Service/ayszc");
             }
         }
-        public void OnFwtk(object sender, EventArgs args)
+        public void OnTermsOfService(object sender, EventArgs args)
         {
             IExtService extService = DependencyService.Get<IExtService>();
-            // Same channel rule as OnYisi.
+            // Same channel rule as OnPrivacyPolicy.
             if (User.mk == "xiaomi")
             {
                 extService.OpenUrl("https://service.example/Formatconvert/Service/futk");
