@@ -20,7 +20,7 @@ namespace FormatConvert_Mobile
                 ".vssm",".vstm",".vdw",".vss",".vst"}},
             {"html.png",new []{ ".html",".mht",".mhtml",".xhtml"}},
             {"epub.png",new []{".epub"}},
-            {"cad.png",new []{".dwg",".dfx",".dwt",".dwf",".dwfx"}}
+            {"cad.png",new []{".dwg",".dxf",".dwt",".dwf",".dwfx"}}
         };
 
         public static string ThumbForFile(string filePath)

@@ -37,7 +37,7 @@ namespace FormatConvert_Mobile.Views {
             },
             {
                 "cad",
-                new [] { "dwg", "dfx", "dgn", "ifc", "iges", "stl", "dwt", "plt", "dwf", "dwfx", "cff2", "obj" }
+                new [] { "dwg", "dxf", "dgn", "ifc", "iges", "stl", "dwt", "plt", "dwf", "dwfx", "cff2", "obj" }
             },
             {
                 "image",
@@ -113,7 +113,7 @@ namespace FormatConvert_Mobile.Views {
             "odp",
             "otp",
             "dwg",
-            "dfx",
+            "dxf",
             "dgn",
             "ifc",
             "iges",
